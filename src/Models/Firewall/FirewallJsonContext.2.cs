@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+using Perceptron.Models.Firewall.SonicWall6x;
+
+namespace Perceptron.Models.Firewall;
+
+[JsonSourceGenerationOptions(
+    UnmappedMemberHandling = JsonUnmappedMemberHandling.Skip,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+[JsonSerializable(typeof(DhcpScope))]
+[JsonSerializable(typeof(List<DhcpScope>))]
+[JsonSerializable(typeof(DhcpReservation))]
+[JsonSerializable(typeof(List<DhcpReservation>))]
+[JsonSerializable(typeof(FirewallSettings))]
+[JsonSerializable(typeof(List<FirewallSettings>))]
+[JsonSerializable(typeof(SonicWallLoginRequest))]
+[JsonSerializable(typeof(SonicWallLeasesData))]
+[JsonSerializable(typeof(SonicWallWebUiLease))]
+[JsonSerializable(typeof(List<SonicWallWebUiLease>))]
+[JsonSerializable(typeof(SonicWallScopesData))]
+[JsonSerializable(typeof(SonicWallWebUiLeaseScope))]
+[JsonSerializable(typeof(List<SonicWallWebUiLeaseScope>))]
+[JsonSerializable(typeof(SonicWallApiResponse))]
+[JsonSerializable(typeof(SonicWallDhcpServer))]
+[JsonSerializable(typeof(SonicWallDhcpScope))]
+[JsonSerializable(typeof(SonicWallDhcpLease))]
+[JsonSerializable(typeof(List<SonicWallDhcpScope>))]
+[JsonSerializable(typeof(List<SonicWallDhcpLease>))]
+internal partial class FirewallJsonContext : JsonSerializerContext
+{
+}

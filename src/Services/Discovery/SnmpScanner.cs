@@ -1,0 +1,204 @@
+using System.Net;
+using Lextm.SharpSnmpLib.Messaging;
+using LovelySnmp = Lextm.SharpSnmpLib;
+using Microsoft.Extensions.Logging;
+using Perceptron.Models;
+
+namespace Perceptron.Services.Discovery;
+
+/// <summary>
+/// SNMP scanner using SharpSnmpLib.
+/// </summary>
+public class SnmpScanner : ISnmpScanner
+{
+    private readonly ISnmpSettingsService _settingsService;
+    private readonly ILogger<SnmpScanner> _logger;
+
+    private const int SnmpPort = 161;
+    private const int TimeoutMs = 2000;
+
+    // OIDs as ObjectIdentifier
+    private static readonly LovelySnmp.ObjectIdentifier SysDescrOid = new("1.3.6.1.2.1.1.1.0");
+    private static readonly LovelySnmp.ObjectIdentifier SysObjectIdOid = new("1.3.6.1.2.1.1.2.0");
+    private static readonly LovelySnmp.ObjectIdentifier SysUpTimeOid = new("1.3.6.1.2.1.1.3.0");
+    private static readonly LovelySnmp.ObjectIdentifier SysNameOid = new("1.3.6.1.2.1.1.5.0");
+    private static readonly LovelySnmp.ObjectIdentifier SysLocationOid = new("1.3.6.1.2.1.1.6.0");
+
+    public SnmpScanner(ISnmpSettingsService settingsService, ILogger<SnmpScanner> logger)
+    {
+        _settingsService = settingsService;
+        _logger = logger;
+    }
+
+    public async Task<SnmpDeviceInfo?> GetSystemInfoAsync(string ipAddress, CancellationToken ct = default)
+    {
+        // When SNMP is disabled no packet is sent at all and the device is reported as having no
+        // SNMP.
+        if (!_settingsService.IsSnmpEnabled)
+        {
+            return null;
+        }
+
+        try
+        {
+            // Falls back to built-in defaults when no default credentials were loaded, so this
+            // never returns null.
+            var credentials = _settingsService.GetDefaultCredentials();
+            // IPAddress.Parse throws on a malformed address; the general catch below turns that
+            // into a null result.
+            var endpoint = new IPEndPoint(IPAddress.Parse(ipAddress), SnmpPort);
+
+            var oids = new List<LovelySnmp.Variable>
+            {
+                new(SysDescrOid),
+                new(SysObjectIdOid),
+                new(SysUpTimeOid),
+                new(SysNameOid),
+                new(SysLocationOid)
+            };
+
+            IList<LovelySnmp.Variable> result;
+
+            if (credentials.Version == SnmpVersion.V3)
+            {
+                result = await GetV3Async(endpoint, credentials, oids, ct).ConfigureAwait(false);
+            }
+            else
+            {
+                // V1 or V2c
+                var community = new LovelySnmp.OctetString(credentials.CommunityString ?? "public");
+                var version = credentials.Version == SnmpVersion.V1
+                    ? LovelySnmp.VersionCode.V1
+                    : LovelySnmp.VersionCode.V2;
+
+                // Messenger.Get blocks, so it runs on the thread pool; the token only stops it
+                // from being scheduled and does not abort a started request, which ends by its own
+                // timeout.
+                result = await Task.Run(() =>
+                    LovelySnmp.Messaging.Messenger.Get(version, endpoint, community, oids, TimeoutMs), ct).ConfigureAwait(false);
+            }
+
+            if (result == null || result.Count == 0)
+            {
+                return null;
+            }
+
+            string? sysDescr = null;
+            string? sysObjectId = null;
+            TimeSpan? sysUpTime = null;
+            string? sysName = null;
+            string? sysLocation = null;
+
+            foreach (var variable in result)
+            {
+                // Matching is by OID string and data type, so a variable returned as NoSuchObject
+                // or of an unexpected type leaves that field null.
+                var oid = variable.Id.ToString();
+                var data = variable.Data;
+
+                if (oid == SysDescrOid.ToString() && data is LovelySnmp.OctetString descr)
+                {
+                    sysDescr = descr.ToString();
+                }
+                else if (oid == SysObjectIdOid.ToString() && data is LovelySnmp.ObjectIdentifier objId)
+                {
+                    sysObjectId = objId.ToString();
+                }
+                else if (oid == SysUpTimeOid.ToString() && data is LovelySnmp.TimeTicks ticks)
+                {
+                    // TimeTicks are 1/100ths of a second
+                    sysUpTime = TimeSpan.FromMilliseconds(ticks.ToUInt32() * 10L);
+                }
+                else if (oid == SysNameOid.ToString() && data is LovelySnmp.OctetString name)
+                {
+                    sysName = name.ToString();
+                }
+                else if (oid == SysLocationOid.ToString() && data is LovelySnmp.OctetString loc)
+                {
+                    sysLocation = loc.ToString();
+                }
+            }
+
+            _logger.LogDebug("SNMP response from {IP}: Name={Name}, Descr={Descr}",
+                ipAddress, sysName, sysDescr?[..Math.Min(50, sysDescr?.Length ?? 0)]);
+
+            return new SnmpDeviceInfo(sysDescr, sysObjectId, sysUpTime, sysName, sysLocation);
+        }
+        catch (OperationCanceledException)
+        {
+            // Cancellation is passed to the caller, unlike every other failure, which yields null.
+            throw;
+        }
+        catch (LovelySnmp.Messaging.TimeoutException)
+        {
+            _logger.LogTrace("SNMP timeout for {IP}", ipAddress);
+            return null;
+        }
+        catch (Exception ex)
+        {
+            _logger.LogDebug(ex, "SNMP query failed for {IP}", ipAddress);
+            return null;
+        }
+    }
+
+    public async Task<bool> IsSnmpAvailableAsync(string ipAddress, CancellationToken ct = default)
+    {
+        // Performs the full system query, so the cost and the enabled-setting check are the same
+        // as GetSystemInfoAsync.
+        return await GetSystemInfoAsync(ipAddress, ct).ConfigureAwait(false) != null;
+    }
+
+    private async Task<IList<LovelySnmp.Variable>> GetV3Async(
+        IPEndPoint endpoint,
+        SnmpCredentials credentials,
+        IList<LovelySnmp.Variable> oids,
+        CancellationToken ct)
+    {
+        // A missing user name or password becomes an empty string rather than an error; the agent
+        // then rejects the request.
+        var user = new LovelySnmp.OctetString(credentials.Username ?? "");
+
+        // Create authentication provider (default provider for noAuth)
+        LovelySnmp.Security.IAuthenticationProvider authProvider = credentials.AuthProtocol switch
+        {
+            AuthProtocol.MD5 => new LovelySnmp.Security.MD5AuthenticationProvider(
+                new LovelySnmp.OctetString(credentials.AuthPassword ?? "")),
+            AuthProtocol.SHA => new LovelySnmp.Security.SHA1AuthenticationProvider(
+                new LovelySnmp.OctetString(credentials.AuthPassword ?? "")),
+            _ => LovelySnmp.Security.DefaultAuthenticationProvider.Instance // NoAuth
+        };
+
+        // Create privacy provider (default provider for noPriv)
+        LovelySnmp.Security.IPrivacyProvider privacyProvider = credentials.PrivProtocol switch
+        {
+            PrivProtocol.DES => new LovelySnmp.Security.DESPrivacyProvider(
+                new LovelySnmp.OctetString(credentials.PrivPassword ?? ""), authProvider),
+            PrivProtocol.AES => new LovelySnmp.Security.AESPrivacyProvider(
+                new LovelySnmp.OctetString(credentials.PrivPassword ?? ""), authProvider),
+            _ => new LovelySnmp.Security.DefaultPrivacyProvider(authProvider) // NoPriv
+        };
+
+        // V3 discovery
+        var discovery = LovelySnmp.Messaging.Messenger.GetNextDiscovery(LovelySnmp.SnmpType.GetRequestPdu);
+        var report = await Task.Run(() =>
+            discovery.GetResponse(TimeoutMs, endpoint), ct).ConfigureAwait(false);
+
+        // Send authenticated request
+        var request = new LovelySnmp.Messaging.GetRequestMessage(
+            LovelySnmp.VersionCode.V3,
+            LovelySnmp.Messaging.Messenger.NextMessageId,
+            LovelySnmp.Messaging.Messenger.NextRequestId,
+            user,
+            oids.ToList(),
+            privacyProvider,
+            LovelySnmp.Messaging.Messenger.MaxMessageSize,
+            report);
+
+        var response = await Task.Run(() =>
+            request.GetResponse(TimeoutMs, endpoint), ct).ConfigureAwait(false);
+
+        // Variables are copied into a new list so the caller does not hold the message's
+        // collection.
+        return response.Pdu().Variables.ToList();
+    }
+}
