@@ -328,12 +328,12 @@ public class SsdpScanner : ISsdpScanner, IDisposable
 
             return new SsdpDeviceInfo(
                 ip,
-                friendlyName: device.Element(ns + "friendlyName")?.Value,
-                manufacturer: device.Element(ns + "manufacturer")?.Value,
-                modelName: device.Element(ns + "modelName")?.Value,
-                modelNumber: device.Element(ns + "modelNumber")?.Value,
-                serialNumber: device.Element(ns + "serialNumber")?.Value,
-                locationUrl: locationUrl
+                FriendlyName: device.Element(ns + "friendlyName")?.Value,
+                Manufacturer: device.Element(ns + "manufacturer")?.Value,
+                ModelName: device.Element(ns + "modelName")?.Value,
+                ModelNumber: device.Element(ns + "modelNumber")?.Value,
+                SerialNumber: device.Element(ns + "serialNumber")?.Value,
+                LocationUrl: locationUrl
             );
         }
         catch (OperationCanceledException)

@@ -22,7 +22,7 @@ public interface IFirewallClient : IDisposable
     /// </summary>
     /// <param name="ct">Cancellation token.</param>
     /// <returns>Success status and error message if failed, or firewall version if successful.</returns>
-    Task<(bool success, string message)> TestConnectionAsync(CancellationToken ct = default);
+    Task<(bool Success, string Message)> TestConnectionAsync(CancellationToken ct = default);
 
     /// <summary>
     /// Gets all DHCP scopes from the firewall.

@@ -35,7 +35,7 @@ public interface IFirewallIntegrationManager
     /// <summary>
     /// Connects to the configured firewall.
     /// </summary>
-    Task<(bool success, string message)> ConnectAsync(CancellationToken ct = default);
+    Task<(bool Success, string Message)> ConnectAsync(CancellationToken ct = default);
 
     /// <summary>
     /// Disconnects from the firewall.

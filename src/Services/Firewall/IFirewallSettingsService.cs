@@ -40,7 +40,7 @@ public interface IFirewallSettingsService
     /// <summary>
     /// Gets the credentials for a firewall (decrypted).
     /// </summary>
-    Task<(string username, string password)> GetCredentialsAsync(int firewallId);
+    Task<(string? Username, string? Password)> GetCredentialsAsync(int firewallId);
 
     /// <summary>
     /// Saves encrypted credentials for a firewall.
@@ -55,5 +55,5 @@ public interface IFirewallSettingsService
     /// <summary>
     /// Tests the connection to a firewall with the given settings.
     /// </summary>
-    Task<(bool success, string message)> TestConnectionAsync(FirewallSettings settings, string username, string password);
+    Task<(bool Success, string Message)> TestConnectionAsync(FirewallSettings settings, string username, string password);
 }

@@ -1,3 +1,4 @@
+using Perceptron.Models;
 using Perceptron.Models.Documentation;
 using Perceptron.Models.Firewall;
 using Perceptron.Models.IPAM;

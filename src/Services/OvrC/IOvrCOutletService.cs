@@ -93,6 +93,6 @@ public interface IOvrCOutletService
     /// <param name="ct">Cancellation token</param>
     /// <returns>True if successful</returns>
     Task<bool> SetAllOutletsConfigAsync(string deviceId,
-        List<(int number, string name, OvrCOutletMethod method, int powerOnDelay)> outlets,
+        List<(int OutletNumber, string Name, OvrCOutletMethod Method, int PowerOnDelay)> outlets,
         CancellationToken ct = default);
 }

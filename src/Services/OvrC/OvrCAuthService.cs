@@ -206,7 +206,7 @@ public class OvrCAuthService : IOvrCAuthService, IDisposable
     /// </summary>
     /// <param name="ct">Cancellation token.</param>
     /// <returns>A tuple containing success status and optional error message.</returns>
-    public async Task<(bool Success, string? Error)> TestConnectionAsync(CancellationToken ct = default)
+    public async Task<(bool success, string? error)> TestConnectionAsync(CancellationToken ct = default)
     {
         try
         {

@@ -21,7 +21,7 @@ public class OvrCOutletService : IOvrCOutletService
     /// This is raised after a successful switch or cycle request with the state that was asked for,
     /// not a state read back from the device.
     /// </summary>
-    public event EventHandler<(string DeviceId, int OutletNumber, OvrCOutletState NewState)>? OnOutletStateChanged;
+    public event EventHandler<(string DeviceId, int OutletNumber, OvrCOutletState State)>? OnOutletStateChanged;
     public event EventHandler<string>? OnError;
 
     public OvrCOutletService(

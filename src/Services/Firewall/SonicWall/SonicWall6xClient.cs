@@ -76,7 +76,7 @@ public class SonicWall6xClient : IFirewallClient
 
     public string DisplayName => $"SonicWall 6.x ({_baseUrl})";
 
-    public async Task<(bool success, string error)> TestConnectionAsync(CancellationToken ct = default)
+    public async Task<(bool Success, string Message)> TestConnectionAsync(CancellationToken ct = default)
     {
         try
         {

@@ -113,13 +113,13 @@ public class RuckusUnleashedProfile : ISnmpVendorProfile
                     FirmwareVersion = systemInfo.FirmwareVersion
                 };
 
-                // This is assigned after the `with` copy, so it lands on the new record. It only
+                // This is set in a second `with` copy, so it lands on the new record. It only
                 // exists when the system query returned values.
-                data.ExtendedProperties = new Dictionary<string, string>
+                data = data with { ExtendedProperties = new Dictionary<string, string>
                 {
                     ["UnleashedNetworkName"] = systemInfo.NetworkName ?? "",
                     ["FirmwareVersion"] = systemInfo.FirmwareVersion ?? ""
-                };
+                } };
             }
 
             // Try to get the AP table (only works on master AP)
