@@ -1,0 +1,15 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Perceptron.Models;
+
+// Source generation for the JSON the discovery, lookup and inspector code reads and writes.
+[JsonSerializable(typeof(List<MacVendorRecord>))]
+[JsonSerializable(typeof(Dictionary<string, string>))]
+[JsonSerializable(typeof(Dictionary<string, JsonElement>))]
+[JsonSerializable(typeof(List<ServiceBanner>))]
+[JsonSerializable(typeof(SddpDeviceInfo))]
+[JsonSerializable(typeof(SnmpDeviceInfo))]
+internal partial class PerceptronJsonContext : JsonSerializerContext
+{
+}
