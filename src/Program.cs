@@ -361,9 +361,11 @@ sealed class Program
         // OvrC Integration Services
         services.AddSingleton<IOvrCSettingsRepository, OvrCSettingsRepository>();
         services.AddSingleton<IOvrCSettingsService, OvrCSettingsService>();
-        services.AddSingleton<IOvrCAuthService, OvrCAuthService>();
-        services.AddSingleton<IOvrCDeviceService, OvrCDeviceService>();
-        services.AddSingleton<IOvrCOutletService, OvrCOutletService>();
+        // Each OvrC service sets Timeout on its HttpClient, which the shared client rejects once it
+        // has sent a request, so each gets a client of its own.
+        services.AddSingleton<IOvrCAuthService>(sp => ActivatorUtilities.CreateInstance<OvrCAuthService>(sp, new HttpClient()));
+        services.AddSingleton<IOvrCDeviceService>(sp => ActivatorUtilities.CreateInstance<OvrCDeviceService>(sp, new HttpClient()));
+        services.AddSingleton<IOvrCOutletService>(sp => ActivatorUtilities.CreateInstance<OvrCOutletService>(sp, new HttpClient()));
         services.AddSingleton<IOvrCIntegrationManager, OvrCIntegrationManager>();
         services.AddSingleton<IOvrCEnricher, OvrCEnricher>();
 

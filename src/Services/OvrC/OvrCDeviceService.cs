@@ -39,8 +39,8 @@ public class OvrCDeviceService : IOvrCDeviceService
         _settings = settings;
         _authService = authService;
         _httpClient = httpClient;
-        // Sets the timeout on the injected client itself, so any other user of the same HttpClient
-        // instance gets the 30 second limit too.
+        // Sets the timeout on the injected client itself, which Program.cs gives to this service
+        // alone.
         _httpClient.Timeout = TimeSpan.FromSeconds(30);
         _logger = logger;
     }

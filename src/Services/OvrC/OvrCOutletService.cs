@@ -33,8 +33,7 @@ public class OvrCOutletService : IOvrCOutletService
         _settings = settings;
         _authService = authService;
         _httpClient = httpClient;
-        // The timeout is set on the injected client, so it affects every other user of that same
-        // HttpClient instance.
+        // The timeout is set on the injected client, which Program.cs gives to this service alone.
         _httpClient.Timeout = TimeSpan.FromSeconds(30);
         _logger = logger;
         // Snake-case naming and case-insensitive matching are configured here, but the
