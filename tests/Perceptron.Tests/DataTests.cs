@@ -9,6 +9,7 @@ using Perceptron.Services.OvrC;
 
 namespace Perceptron.Tests;
 
+[Collection("OvrC settings")]
 public class DataTests
 {
     [Fact]
