@@ -9,6 +9,8 @@ using Perceptron.Services.OvrC;
 
 namespace Perceptron.Tests;
 
+// Shares the SNMP settings and the default credentials profile with SnmpTests.
+[Collection("SNMP settings")]
 public class DataTests
 {
     [Fact]
