@@ -9,7 +9,8 @@ using Perceptron.Services.OvrC;
 
 namespace Perceptron.Tests;
 
-[Collection("OvrC settings")]
+// Shares the settings rows (OvrC, SNMP and its default credentials profile) with OvrCTests and SnmpTests.
+[Collection("Settings")]
 public class DataTests
 {
     [Fact]

@@ -9,7 +9,7 @@ using Perceptron.Services.OvrC;
 namespace Perceptron.Tests;
 
 // The OvrC settings and credentials are single rows of the shared database, which DataTests also writes.
-[Collection("OvrC settings")]
+[Collection("Settings")]
 public class OvrCTests
 {
     private const string Data = """
