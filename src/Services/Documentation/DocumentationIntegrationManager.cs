@@ -30,6 +30,8 @@ public class DocumentationIntegrationManager : IDocumentationIntegrationManager
 		_authService = authService;
 		_sheetsProvider = sheetsProvider;
 		_logger = logger;
+		// Sign-in and sign-out from the settings panel go straight to the auth service.
+		_authService.AuthenticationChanged += (_, signedIn) => IsAuthenticated = signedIn;
 	}
 
 	public bool IsEnabled => _settingsService.IsEnabled;

@@ -12,8 +12,10 @@ namespace Perceptron.Services.Documentation.GoogleDrive;
 /// </summary>
 public class GoogleDriveService : IGoogleDriveService
 {
-    private const string DriveApiBase = "https://www.googleapis.com/drive/v3";
-    private const string SheetsApiBase = "https://sheets.googleapis.com/v4/spreadsheets";
+    private static readonly string DriveApiBase =
+        (Environment.GetEnvironmentVariable("PERCEPTRON_GOOGLE_DRIVE_URL") ?? "https://www.googleapis.com") + "/drive/v3";
+    private static readonly string SheetsApiBase =
+        (Environment.GetEnvironmentVariable("PERCEPTRON_GOOGLE_SHEETS_URL") ?? "https://sheets.googleapis.com") + "/v4/spreadsheets";
     
     private const string SpreadsheetMimeType = "application/vnd.google-apps.spreadsheet";
     private const string FolderMimeType = "application/vnd.google-apps.folder";

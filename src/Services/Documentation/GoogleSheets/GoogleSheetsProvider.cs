@@ -13,7 +13,8 @@ namespace Perceptron.Services.Documentation.GoogleSheets;
 /// </summary>
 public class GoogleSheetsProvider : IDocumentationProvider
 {
-    private const string SheetsApiBase = "https://sheets.googleapis.com/v4/spreadsheets";
+    private static readonly string SheetsApiBase =
+        (Environment.GetEnvironmentVariable("PERCEPTRON_GOOGLE_SHEETS_URL") ?? "https://sheets.googleapis.com") + "/v4/spreadsheets";
 
     private readonly GoogleSheetsAuthService _authService;
     private readonly HttpClient _httpClient;
