@@ -310,13 +310,12 @@ sealed class Program
         services.AddSingleton<IHostScanner, AngryStyleHostScanner>();
 
         // Platform-specific mDNS scanner
-        if (OperatingSystem.IsWindows())
+        if (!OperatingSystem.IsMacOS())
         {
-            // Linux gets no IMdnsScanner here, so GetRequiredService on it, or any service that
-            // depends on it, fails there.
+            // The managed client has nothing Windows-only, so Windows and Linux both use it.
             services.AddSingleton<IMdnsScanner, MdnsScanner>();
         }
-        else if (OperatingSystem.IsMacOS())
+        else
         {
             services.AddSingleton<IMdnsScanner, MacOsMdnsScanner>();
         }

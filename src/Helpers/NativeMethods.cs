@@ -58,7 +58,7 @@ public static class NativeMethods
 
             // `-n` disables DNS reverse lookups so `arp` never hangs trying to
             // resolve the target IP. macOS uses `(1.2.3.4) at aa:bb:... on en0`,
-            // Linux uses `1.2.3.4 (1.2.3.4) at aa:bb:... [ether] on eth0`.
+            // Linux prints a table: `1.2.3.4   ether   aa:bb:...   C   eth0`.
             var startInfo = new ProcessStartInfo
             {
                 FileName = "arp",
@@ -100,7 +100,7 @@ public static class NativeMethods
         // Locate the hardware-address token by looking for " at " or " ether "
         // anywhere in the output and parsing the next whitespace-delimited
         // token as the MAC. Works for both macOS (`at <mac>`) and Linux
-        // (`at <mac> [ether]`) formats.
+        // (`ether   <mac>   C`) formats.
         if (output.Contains(" at "))
         {
             // Only the first " at " is used, so with several matching lines only the first address
@@ -120,13 +120,13 @@ public static class NativeMethods
             }
         }
 
-        // Fallback for output lacking " at " but naming the address after " ether ".
+        // Linux table row: the address follows the HWtype column " ether " after more column padding.
         if (output.Contains(" ether "))
         {
             int etherIndex = output.IndexOf(" ether ", StringComparison.OrdinalIgnoreCase);
             if (etherIndex > 0)
             {
-                string afterEther = output[(etherIndex + 7)..];
+                string afterEther = output[(etherIndex + 7)..].TrimStart();
                 int spaceIndex = afterEther.IndexOf(' ');
                 string hardwareAddress = spaceIndex > 0 ? afterEther[..spaceIndex] : afterEther.Trim();
                 string? normalizedMac = NormalizeMacAddress(hardwareAddress);
