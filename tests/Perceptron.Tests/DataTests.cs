@@ -9,6 +9,7 @@ using Perceptron.Services.OvrC;
 
 namespace Perceptron.Tests;
 
+[Collection("Firewall settings")]
 public class DataTests
 {
     [Fact]
@@ -75,7 +76,10 @@ public class DataTests
             NullLogger<FirewallSettingsService>.Instance,
             NullLoggerFactory.Instance);
 
-        await service.SaveAsync(new FirewallSettings { Name = "Office", BaseUrl = "https://127.0.0.1:8443", IsEnabled = false });
+        // Saved over the first row, as the settings screens do, so the result holds whichever test ran first.
+        var settings = await service.GetPrimaryAsync() ?? new FirewallSettings();
+        (settings.Name, settings.BaseUrl, settings.IsEnabled) = ("Office", "https://127.0.0.1:8443", false);
+        await service.SaveAsync(settings);
 
         var primary = await service.GetPrimaryAsync();
         Assert.NotNull(primary);
