@@ -75,8 +75,8 @@ ON CONFLICT(MacAddress, IpAddress) DO UPDATE SET
     DnsName = COALESCE(excluded.DnsName, Devices.DnsName),
     UpnpName = COALESCE(excluded.UpnpName, Devices.UpnpName),
     SelectedNameSource = COALESCE(excluded.SelectedNameSource, Devices.SelectedNameSource),
-    RawDiscoveryData = COALESCE(excluded.RawDiscoveryData, Devices.RawDiscoveryData)
-RETURNING Id";
+    RawDiscoveryData = COALESCE(excluded.RawDiscoveryData, Devices.RawDiscoveryData);
+SELECT Id FROM Devices WHERE MacAddress = @MacAddress AND IpAddress = @IpAddress";
             await using var command = new SqliteCommand(sql, connection);
             command.Parameters.AddWithValue("@IpAddress", device.IpAddress);
             command.Parameters.AddWithValue("@MacAddress", device.MacAddress);

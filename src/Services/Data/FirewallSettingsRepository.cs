@@ -38,7 +38,7 @@ public class FirewallSettingsRepository : IFirewallSettingsRepository
     {
         var id = await ExecuteAsync(
             "INSERT INTO FirewallSettings (Name, FirewallType, BaseUrl, IsEnabled, VerifySsl, TimeoutSeconds, AutoSyncOnScan, LastConnected, LastError, CreatedAt, ModifiedAt) " +
-            "VALUES (@Name, @FirewallType, @BaseUrl, @IsEnabled, @VerifySsl, @TimeoutSeconds, @AutoSyncOnScan, @LastConnected, @LastError, @CreatedAt, @ModifiedAt) RETURNING Id",
+            "VALUES (@Name, @FirewallType, @BaseUrl, @IsEnabled, @VerifySsl, @TimeoutSeconds, @AutoSyncOnScan, @LastConnected, @LastError, @CreatedAt, @ModifiedAt); SELECT last_insert_rowid();",
             settings).ConfigureAwait(false);
         return Convert.ToInt32(id, CultureInfo.InvariantCulture);
     }
