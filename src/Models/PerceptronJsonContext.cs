@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Perceptron.Services.Lookup;
 
 namespace Perceptron.Models;
 
@@ -10,6 +11,8 @@ namespace Perceptron.Models;
 [JsonSerializable(typeof(List<ServiceBanner>))]
 [JsonSerializable(typeof(SddpDeviceInfo))]
 [JsonSerializable(typeof(SnmpDeviceInfo))]
+[JsonSerializable(typeof(MacVendorDatabaseInfo))]
+[JsonSerializable(typeof(AppleDatabaseInfo))]
 internal partial class PerceptronJsonContext : JsonSerializerContext
 {
 }

@@ -17,7 +17,8 @@ public class AppleDeviceLookupService : IAppleDeviceLookupService, IDisposable
     private readonly HttpClient _httpClient;
     private bool _disposed;
 
-    private const string AppleDbApiUrl = "https://api.appledb.dev/device";
+    // PERCEPTRON_APPLEDB_URL points the lookups at another host (a local stand-in).
+    private readonly string AppleDbApiUrl = Environment.GetEnvironmentVariable("PERCEPTRON_APPLEDB_URL") ?? "https://api.appledb.dev/device";
 
     // Rate limiting - at most 10 calls per minute
     private readonly SemaphoreSlim _apiLimiter = new(1, 1);

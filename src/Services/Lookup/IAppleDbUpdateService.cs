@@ -17,8 +17,7 @@ namespace Perceptron.Services.Lookup
         UpToDate,
         /// <summary>
         /// A newer database exists, but nothing has been fetched or imported yet;
-        /// UpdateDatabaseAsync imports it, and DownloadUpdateAsync saves it to Downloads without
-        /// importing.
+        /// UpdateDatabaseAsync and DownloadUpdateAsync import it.
         /// </summary>
         UpdateAvailable,
         /// <summary>
@@ -70,7 +69,7 @@ namespace Perceptron.Services.Lookup
         Task<AppleUpdateCheckResult> CheckForUpdatesAsync(bool forceCheck = false, CancellationToken cancellationToken = default);
 
         /// <summary>
-        /// Download updates to Downloads folder without importing
+        /// Download and import the update, reporting the number of records
         /// </summary>
         /// <param name="cancellationToken">Optional cancellation token</param>
         Task<AppleUpdateDownloadResult> DownloadUpdateAsync(CancellationToken cancellationToken = default);

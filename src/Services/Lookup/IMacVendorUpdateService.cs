@@ -16,8 +16,8 @@ namespace Perceptron.Services.Lookup
         AlreadyCheckedToday,
         UpToDate,
         /// <summary>
-        /// A newer MAC vendor database exists; DownloadUpdateAsync saves it to Downloads and does
-        /// not import it.
+        /// A newer MAC vendor database exists; DownloadUpdateAsync saves it where MacVendorService
+        /// loads it from, and the caller then reloads that service.
         /// </summary>
         UpdateAvailable,
         /// <summary>
@@ -44,7 +44,7 @@ namespace Perceptron.Services.Lookup
         Task<UpdateCheckResult> CheckForUpdatesAsync(bool forceCheck = false);
 
         /// <summary>
-        /// Download updates to Downloads folder without importing
+        /// Download the update to the file MacVendorService loads (the caller reloads it)
         /// </summary>
         /// <param name="cancellationToken">Optional cancellation token</param>
         Task<UpdateDownloadResult> DownloadUpdateAsync(CancellationToken cancellationToken = default);

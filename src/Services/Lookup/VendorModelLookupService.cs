@@ -17,9 +17,15 @@ public class VendorModelLookupService : IVendorModelLookupService, IDisposable
     /// </summary>
     private static readonly Dictionary<string, string> VendorDataUrls = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["ecobee"] = "https://vendor-data.example/Perceptron/data/vendor-models/ecobee.json",
-        ["nest"] = "https://vendor-data.example/Perceptron/data/vendor-models/nest.json"
+        ["ecobee"] = VendorDataBaseUrl + "/ecobee.json",
+        ["nest"] = VendorDataBaseUrl + "/nest.json"
     };
+
+    /// <summary>
+    /// PERCEPTRON_VENDOR_DATA_URL points the downloads at another host (a local stand-in).
+    /// </summary>
+    private static string VendorDataBaseUrl =>
+        Environment.GetEnvironmentVariable("PERCEPTRON_VENDOR_DATA_URL") ?? "https://vendor-data.example/Perceptron/data/vendor-models";
 
     /// <summary>
     /// Database update interval.
