@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Avalonia;
+using Avalonia.Dialogs;
 using Velopack;
 using Avalonia.Controls;
 using Microsoft.Extensions.DependencyInjection;
@@ -490,6 +491,12 @@ sealed class Program
             .UsePlatformDetect()
             .WithInterFont()
             .LogToTrace();
+
+        // Avalonia's own file dialogs: Linux without a desktop portal or GTK has no other.
+        if (OperatingSystem.IsLinux())
+        {
+            builder = builder.UseManagedSystemDialogs();
+        }
 
         // On macOS, use Software rendering in VMs (or when forced),
         // otherwise OpenGL rendering with Metal as fallback.

@@ -1,7 +1,6 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Perceptron.Controls;
 using Perceptron.Helpers;
 using Perceptron.Services;
 using Perceptron.ViewModels;
