@@ -8,6 +8,7 @@ namespace Perceptron.Models;
 [JsonSerializable(typeof(Dictionary<string, string>))]
 [JsonSerializable(typeof(Dictionary<string, JsonElement>))]
 [JsonSerializable(typeof(List<ServiceBanner>))]
+[JsonSerializable(typeof(List<NameCandidate>))]
 [JsonSerializable(typeof(SddpDeviceInfo))]
 [JsonSerializable(typeof(SnmpDeviceInfo))]
 internal partial class PerceptronJsonContext : JsonSerializerContext

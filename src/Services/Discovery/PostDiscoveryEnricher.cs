@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
@@ -22,6 +23,7 @@ public class PostDiscoveryEnricher : IPostDiscoveryEnricher, IDisposable
     private readonly ISnmpScanner _snmpScanner;
     private readonly ISnmpSettingsService _snmpSettings;
     private readonly ISnmpProfileRegistry _snmpProfileRegistry;
+    private readonly ISwitchPortMapper _switchPortMapper;
     private readonly ISddpScanner _sddpScanner;
     private readonly IOvrCEnricher _ovrcEnricher;
     private readonly ITeslaWallConnectorEnricher _teslaEnricher;
@@ -45,6 +47,9 @@ public class PostDiscoveryEnricher : IPostDiscoveryEnricher, IDisposable
     // Keyed by normalized MAC address for fast lookup when enriching devices
     private Dictionary<string, DiscoveredMemberDevice>? _memberDeviceCache;
 
+    // IPs that answered SNMP in this batch, asked afterwards for their switch port tables
+    private ConcurrentBag<string>? _snmpResponders;
+
     public PostDiscoveryEnricher(
         INameScoringService nameScoringService,
         IBannerGrabber bannerGrabber,
@@ -52,6 +57,7 @@ public class PostDiscoveryEnricher : IPostDiscoveryEnricher, IDisposable
         ISnmpScanner snmpScanner,
         ISnmpSettingsService snmpSettings,
         ISnmpProfileRegistry snmpProfileRegistry,
+        ISwitchPortMapper switchPortMapper,
         ISddpScanner sddpScanner,
         IOvrCEnricher ovrcEnricher,
         ITeslaWallConnectorEnricher teslaEnricher,
@@ -67,6 +73,7 @@ public class PostDiscoveryEnricher : IPostDiscoveryEnricher, IDisposable
         _snmpScanner = snmpScanner;
         _snmpSettings = snmpSettings;
         _snmpProfileRegistry = snmpProfileRegistry;
+        _switchPortMapper = switchPortMapper;
         _sddpScanner = sddpScanner;
         _ovrcEnricher = ovrcEnricher;
         _teslaEnricher = teslaEnricher;
@@ -88,6 +95,7 @@ public class PostDiscoveryEnricher : IPostDiscoveryEnricher, IDisposable
 
         // Initialize shared member device cache - populated by vendor SNMP profiles, used to identify child devices
         _memberDeviceCache = new Dictionary<string, DiscoveredMemberDevice>(StringComparer.OrdinalIgnoreCase);
+        _snmpResponders = new ConcurrentBag<string>();
 
         // SDDP pre-fetch: query this phase separately to avoid port 1900 conflict with per-device UDP polling
         using (_perfLogger.TimeOperation("Enrichment.SddpPrefetch"))
@@ -135,11 +143,37 @@ public class PostDiscoveryEnricher : IPostDiscoveryEnricher, IDisposable
             }
         }
 
+        // Switch port mapping: the devices that answered SNMP are asked on which port they learnt each
+        // device's MAC (SwitchPortMapper does nothing unless AutoDiscoverSwitchPorts is on too).
+        if (!_snmpResponders.IsEmpty)
+        {
+            using (_perfLogger.TimeOperation("Enrichment.SwitchPorts"))
+            {
+                var mappings = await _switchPortMapper.DiscoverMappingsAsync(_snmpResponders.Distinct(), deviceList, cancellationToken).ConfigureAwait(false);
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    foreach (var mapping in mappings)
+                    {
+                        var portJson = JsonSerializer.Serialize(new SwitchPortInfo
+                        {
+                            SwitchName = mapping.SwitchName,
+                            SwitchIp = mapping.SwitchIpAddress,
+                            PortName = mapping.PortName,
+                            VlanId = mapping.VlanId
+                        }, SwitchPortJsonContext.Default.SwitchPortInfo);
+                        foreach (var device in deviceList.Where(d => d.MacAddress == mapping.DeviceMacAddress))
+                            device.SwitchPort = portJson;
+                    }
+                });
+            }
+        }
+
         // Clear caches after enrichment to free memory
         _sddpCache = null;
         // EnrichDeviceAsync reads these fields directly; a later direct call with no batch running
         // sees null, skips SDDP and does not cache member devices.
         _memberDeviceCache = null;
+        _snmpResponders = null;
 
         _perfLogger.LogEvent("Enrichment.Complete", $"{deviceList.Count} devices enriched");
         _logger.LogInformation("Post-discovery enrichment complete");
@@ -287,6 +321,7 @@ public class PostDiscoveryEnricher : IPostDiscoveryEnricher, IDisposable
                     snmpInfo = await _snmpScanner.GetSystemInfoAsync(device.IpAddress, cancellationToken).ConfigureAwait(false);
                     if (snmpInfo != null)
                     {
+                        _snmpResponders?.Add(device.IpAddress);
                         _logger.LogDebug("SNMP info from {IP}: Name={Name}, Descr={Descr}",
                             device.IpAddress, snmpInfo.SysName, snmpInfo.SysDescr?[..Math.Min(50, snmpInfo.SysDescr?.Length ?? 0)]);
 
