@@ -9,6 +9,7 @@ namespace Perceptron.Models;
 [JsonSerializable(typeof(Dictionary<string, string>))]
 [JsonSerializable(typeof(Dictionary<string, JsonElement>))]
 [JsonSerializable(typeof(List<ServiceBanner>))]
+[JsonSerializable(typeof(List<NameCandidate>))]
 [JsonSerializable(typeof(SddpDeviceInfo))]
 [JsonSerializable(typeof(SnmpDeviceInfo))]
 [JsonSerializable(typeof(MacVendorDatabaseInfo))]
