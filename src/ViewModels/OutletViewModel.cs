@@ -95,7 +95,13 @@ public partial class OutletViewModel : ViewModelBase
     private bool _isCycling;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(PowerOnDelayText))]
     private int _powerOnDelay = 1;
+
+    /// <summary>
+    /// Gets a display string for the power-on delay.
+    /// </summary>
+    public string PowerOnDelayText => $"Delay {PowerOnDelay}s";
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(PowerDisplay))]
