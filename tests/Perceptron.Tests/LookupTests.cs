@@ -11,6 +11,8 @@ namespace Perceptron.Tests;
 /// <summary>
 /// The MAC vendor and Apple database updates through the vendor data stand-in, and the choice of vendor profile.
 /// </summary>
+// The vendor data address and XDG_DATA_HOME are set for the whole process, as SettingsPanelTests sets them.
+[Collection("Settings")]
 public class LookupTests
 {
     [Fact]
