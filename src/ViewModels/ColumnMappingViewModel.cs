@@ -21,9 +21,11 @@ public partial class ColumnMappingViewModel : ViewModelBase
     /// select it.
     /// </summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsValid))]
     private int _nameColumnIndex = -1;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsValid))]
     private int _macColumnIndex = -1;
 
     [ObservableProperty]
@@ -46,6 +48,11 @@ public partial class ColumnMappingViewModel : ViewModelBase
 
     [ObservableProperty]
     private int _lastSeenColumnIndex = -1;
+
+    /// <summary>
+    /// A sheet can be saved once its name and MAC columns are mapped; rows are matched by MAC.
+    /// </summary>
+    public bool IsValid => NameColumnIndex >= 0 && MacColumnIndex >= 0;
 
     public ObservableCollection<ColumnOption> ColumnOptions { get; } = new();
     public ObservableCollection<string[]> PreviewRows { get; } = new();
