@@ -10,10 +10,12 @@ using Perceptron.Services.Documentation.GoogleSheets;
 namespace Perceptron.Tests;
 
 /// <summary>
-/// Documentation in Google Sheets against stubs/GoogleServer. All Google tests stay in this class: the
-/// services read the stand-in's address from the environment once, and the sign-in is stored in one place.
+/// Documentation in Google Sheets against stubs/GoogleServer. The services read the stand-in's address from the
+/// environment once, and the sign-in is stored in one place: all Google tests (these and NetworkManagementTests)
+/// share the "Settings" collection and its one server.
 /// </summary>
-public class GoogleSheetsTests : IClassFixture<GoogleSheetsTests.GoogleServer>
+[Collection("Settings")]
+public class GoogleSheetsTests
 {
     private const string Data = """
         {"files": [
@@ -55,12 +57,12 @@ public class GoogleSheetsTests : IClassFixture<GoogleSheetsTests.GoogleServer>
         public void Dispose() => _server.Dispose();
     }
 
-    private record Services(DocumentationIntegrationManager Manager, GoogleSheetsAuthService Auth, GoogleDriveService Drive, DocumentationSettingsService Settings);
+    internal record Services(DocumentationIntegrationManager Manager, GoogleSheetsAuthService Auth, GoogleDriveService Drive, DocumentationSettingsService Settings);
 
     /// <summary>
     /// The documentation services as Program.cs joins them, started as at program start.
     /// </summary>
-    private async Task<Services> StartAsync(bool signIn = true)
+    internal static async Task<Services> StartAsync(bool signIn = true)
     {
         var db = await TestDatabase.GetAsync();
         var http = new HttpClient();
@@ -161,5 +163,14 @@ public class GoogleSheetsTests : IClassFixture<GoogleSheetsTests.GoogleServer>
         Assert.Equal([("Core switch", "10.8.0.10", "Rack A", "moved", 2), ("AP lobby", "10.8.0.2", "Lobby", "ceiling", 4), ("Printer", "10.8.0.6", "Office", null, 6)],
             devices.Select(d => (d.Name, d.IpAddress, d.Location, d.Notes, d.RowNumber)));
         Assert.NotNull((await program.Settings.GetPrimaryProfileAsync())!.LastSynced);
+        // Documentation reads the first profile, so other tests find the table as it was.
+        await program.Settings.DeleteProfileAsync(profile.Id);
     }
 }
+
+/// <summary>
+/// The tests that save the program's single settings (firewall, Google sign-in, sheet profiles) run one at a time,
+/// with one Google stand-in for the run: the services read its address once.
+/// </summary>
+[CollectionDefinition("Settings")]
+public class SettingsCollection : ICollectionFixture<GoogleSheetsTests.GoogleServer>;
