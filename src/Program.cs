@@ -36,7 +36,7 @@ namespace Perceptron;
 /// </summary>
 sealed class Program
 {
-    public static IServiceProvider Services { get; private set; } = null!;
+    public static IServiceProvider Services { get; internal set; } = null!;
 
     // Initialization-only entry point: Main takes string[] out of necessity of the runtime,
     // but the array is intentionally unused (no CLI subcommands consume command-line arguments).
@@ -271,7 +271,7 @@ sealed class Program
     /// <summary>
     /// Configure dependency injection services for the application
     /// </summary>
-    private static IServiceProvider ConfigureServices()
+    internal static IServiceProvider ConfigureServices()
     {
         var services = new ServiceCollection();
 

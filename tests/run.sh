@@ -60,7 +60,7 @@ EOF
 
 ip netns exec "$HOST" avahi-daemon --no-drop-root --no-chroot --no-rlimits >"$work/avahi.log" 2>&1 &
 pids+=($!)
-mkdir "$work/www"
+mkdir "$work/www" "$work/data"
 ip netns exec "$HOST" python3 -m http.server 80 --bind "$HOST_IP" --directory "$work/www" >"$work/http.log" 2>&1 &
 pids+=($!)
 # avahi probes its names for about a second before it answers.
