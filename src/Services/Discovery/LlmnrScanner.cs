@@ -37,20 +37,7 @@ public class LlmnrScanner : ILlmnrScanner
             byte[] query = [0x4C, 0x4C, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0, (byte)name.Length, .. name, 0, 0, 1, 0, 1];
             await client.SendAsync(query, query.Length, new IPEndPoint(LlmnrMulticast, LlmnrPort)).ConfigureAwait(false);
 
-            using var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            timeoutCts.CancelAfter(ResponseTimeoutMs);
-            while (true)
-            {
-                try
-                {
-                    var result = await client.ReceiveAsync(timeoutCts.Token).ConfigureAwait(false);
-                    found.Add(result.RemoteEndPoint.Address);
-                }
-                catch (OperationCanceledException)
-                {
-                    break;
-                }
-            }
+            await NetBiosScanner.CollectSendersAsync(client, found, ResponseTimeoutMs, cancellationToken).ConfigureAwait(false);
             _logger.LogInformation("LLMNR scan complete: {Count} devices found", found.Count);
         }
         catch (Exception ex)
