@@ -735,9 +735,15 @@ public partial class ToolbarViewModel : ViewModelBase, IDisposable
     {
         // The UI add is queued first, and persistence continues on the scanner's thread without
         // waiting for it. A failed upsert leaves the device visible but absent from the store.
+        // A device listed already (same MAC, or same IP where the MAC is unknown) is replaced.
         Dispatcher.UIThread.Post(() =>
         {
-            DiscoveredDevices.Add(device);
+            var listed = DiscoveredDevices.FirstOrDefault(d => d.MacAddressString == device.MacAddressString &&
+                (device.MacAddress != null || d.IpAddress.Equals(device.IpAddress)));
+            if (listed != null)
+                DiscoveredDevices[DiscoveredDevices.IndexOf(listed)] = device;
+            else
+                DiscoveredDevices.Add(device);
             UpdateDeviceCount();
         });
 

@@ -9,10 +9,9 @@ namespace Perceptron.Services.Discovery;
 /// </summary>
 public class NetworkInterfaceService : INetworkInterfaceService
 {
-    private List<NetworkInterfaceInfo>? _interfaces;
-
+    // Listed afresh on every call, so an interface that came up after start appears.
     public Task<IEnumerable<NetworkInterfaceInfo>> GetNetworkInterfacesAsync() =>
-        Task.FromResult<IEnumerable<NetworkInterfaceInfo>>(_interfaces ??= LoadInterfaces());
+        Task.FromResult<IEnumerable<NetworkInterfaceInfo>>(LoadInterfaces());
 
     /// <summary>
     /// The first wired adapter, else the first wireless one, else the first listed.
@@ -25,11 +24,7 @@ public class NetworkInterfaceService : INetworkInterfaceService
             ?? interfaces.FirstOrDefault();
     }
 
-    public Task<IEnumerable<NetworkInterfaceInfo>> RefreshInterfacesAsync()
-    {
-        _interfaces = null;
-        return GetNetworkInterfacesAsync();
-    }
+    public Task<IEnumerable<NetworkInterfaceInfo>> RefreshInterfacesAsync() => GetNetworkInterfacesAsync();
 
     private static List<NetworkInterfaceInfo> LoadInterfaces()
     {
