@@ -86,11 +86,11 @@ public partial class SheetConfigurationViewModel : ViewModelBase
         try
         {
             // Load spreadsheet title
-            var title = await _driveService.GetSpreadsheetTitleAsync(spreadsheetId).ConfigureAwait(false);
+            var title = await _driveService.GetSpreadsheetTitleAsync(spreadsheetId);
             SpreadsheetTitle = title;
 
             // Load available tabs
-            var tabs = await _driveService.GetSpreadsheetTabsAsync(spreadsheetId).ConfigureAwait(false);
+            var tabs = await _driveService.GetSpreadsheetTabsAsync(spreadsheetId);
             // Cleared only after the fetch succeeds, so a failed fetch keeps the previous tabs.
             AvailableTabs.Clear();
             foreach (var tab in tabs)
@@ -133,7 +133,7 @@ public partial class SheetConfigurationViewModel : ViewModelBase
         try
         {
             // Load available tabs first
-            var tabs = await _driveService.GetSpreadsheetTabsAsync(profile.SpreadsheetId).ConfigureAwait(false);
+            var tabs = await _driveService.GetSpreadsheetTabsAsync(profile.SpreadsheetId);
             AvailableTabs.Clear();
             foreach (var tab in tabs)
             {
@@ -150,13 +150,13 @@ public partial class SheetConfigurationViewModel : ViewModelBase
                 SetSelectedTabWithoutAutoDetect(matchingTab);
 
                 // Load headers for the selected tab
-                await LoadHeadersAsync().ConfigureAwait(false);
+                await LoadHeadersAsync();
 
                 // Restore column mappings from profile
                 ColumnMapping.LoadFrom(profile);
 
                 // Load preview rows and detect target properties
-                await LoadPreviewRowsAsync().ConfigureAwait(false);
+                await LoadPreviewRowsAsync();
             }
             else if (AvailableTabs.Count > 0)
             {
@@ -191,7 +191,7 @@ public partial class SheetConfigurationViewModel : ViewModelBase
     [RelayCommand]
     private async Task ReloadHeadersAsync()
     {
-        await LoadHeadersAndPreviewWithCancellationAsync().ConfigureAwait(false);
+        await LoadHeadersAndPreviewWithCancellationAsync();
     }
 
     /// <summary>
@@ -216,7 +216,7 @@ public partial class SheetConfigurationViewModel : ViewModelBase
 
         try
         {
-            await LoadHeadersAsync(ct).ConfigureAwait(false);
+            await LoadHeadersAsync(ct);
             // Stops a superseded load before auto-detect and the preview fetch.
             if (ct.IsCancellationRequested) return;
 
@@ -224,7 +224,7 @@ public partial class SheetConfigurationViewModel : ViewModelBase
             ColumnMapping.AutoDetectCommand.Execute(null);
 
             // Load preview rows and detect target properties
-            await LoadPreviewRowsAsync(ct).ConfigureAwait(false);
+            await LoadPreviewRowsAsync(ct);
         }
         catch (OperationCanceledException)
         {
@@ -262,7 +262,7 @@ public partial class SheetConfigurationViewModel : ViewModelBase
             SpreadsheetId,
             SelectedTab.Title,
             HeaderRow,
-            ct).ConfigureAwait(false);
+            ct);
 
         ColumnMapping.SetHeaders(headers);
     }
@@ -283,7 +283,7 @@ public partial class SheetConfigurationViewModel : ViewModelBase
                 SelectedTab.Title,
                 startRow,
                 3, // Show 3 preview rows
-                ct).ConfigureAwait(false);
+                ct);
 
             ColumnMapping.SetPreviewRows(previewRows);
         }

@@ -17,6 +17,8 @@ namespace Perceptron.Views
         public NetworkManagementView()
         {
             InitializeComponent();
+            // The text block marks a press handled itself, so the link's handler takes handled presses too.
+            FirewallUrl.AddHandler(PointerPressedEvent, FirewallUrl_PointerPressed, handledEventsToo: true);
 
             ComparisonGrid.Loaded += (_, _) =>
             {

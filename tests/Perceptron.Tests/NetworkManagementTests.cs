@@ -124,6 +124,15 @@ public sealed class NetworkManagementTests : IDisposable
             await Until(() => Row("06").Status == ComparisonStatus.NoReservation);
             var appended = Assert.Single(await _docs.Drive.GetDataRowsAsync("lab", "Devices", 6, 5));
             Assert.Equal(["Hall camera", "00:11:22:33:44:06", "10.9.0.6"], appended.Take(3));
+
+            // Documented again, the camera's MAC stands twice in the sheet, and the comparison still refreshes.
+            var camera = Row("06");
+            await PressAsync("Document", "06");
+            await PressAsync(await DialogAsync<EditDeviceDialog>(), "Save");
+            await Until(() => camera.IsSyncing);
+            await Until(() => !camera.IsSyncing);
+            Assert.Equal(2, (await _docs.Drive.GetDataRowsAsync("lab", "Devices", 6, 5)).Count);
+            Assert.StartsWith("Compared 6 devices", _vm.StatusMessage);
         }
         finally
         {
@@ -158,6 +167,22 @@ public sealed class NetworkManagementTests : IDisposable
         var sheet = (SheetConfigurationViewModel)config.DataContext!;
         await Until(() => sheet.ColumnMapping.IsValid && sheet.ColumnMapping.PreviewRows.Count == 3);
         Assert.Equal(("Lab Devices", "Devices", 100), (sheet.SpreadsheetTitle, sheet.SelectedTab?.Title, sheet.ColumnMapping.ConfidenceScore));
+        // Reloaded with another header row (a data row: no column is found), and back, the dialog shows the mapping it
+        // holds and three preview rows.
+        foreach (var (row, firstHeader, mapping) in new[] { (2, "Switch", new[] { -1, -1, -1, -1, -1, -1, -1, -1, -1 }),
+                     (1, "Device Name", new[] { 0, 1, 2, -1, 3, 4, -1, -1, -1 }) })
+        {
+            sheet.HeaderRow = row;
+            await PressAsync(config, "Reload");
+            await Until(() => !sheet.IsLoadingHeaders && sheet.ColumnMapping.Headers.FirstOrDefault() == firstHeader && sheet.ColumnMapping.PreviewRows.Count > 0);
+            var held = sheet.ColumnMapping;
+            Assert.Equal(3, held.PreviewRows.Count);
+            Assert.Equal(mapping, new[] { held.NameColumnIndex, held.MacColumnIndex, held.IpColumnIndex, held.TypeColumnIndex, held.LocationColumnIndex,
+                held.NotesColumnIndex, held.VendorColumnIndex, held.ModelColumnIndex, held.LastSeenColumnIndex });
+            // No selection shows "not mapped", as entry 0 does.
+            Assert.Equal(mapping, config.GetVisualDescendants().OfType<ComboBox>().Where(c => c.ItemsSource == held.ColumnOptions)
+                .Select(c => Math.Max(c.SelectedIndex, 0) - 1));
+        }
         await PressAsync(config, "Save");
         await Until(() => _vm.SubnetSheetConfigs.Count == 1);
         var saved = Assert.Single(await _sheets.GetBySubnetAsync("127.0.0.0/24"));

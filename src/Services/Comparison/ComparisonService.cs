@@ -44,15 +44,17 @@ public class ComparisonService : IComparisonService
             .GroupBy(d => NormalizeMacAddress(d.MacAddress))
             .ToDictionary(g => g.Key, g => g.OrderByDescending(d => d.LastSeen).First());
         
-        // Reservations and documented devices are not grouped; two entries with the same
-        // normalized MAC make ToDictionary throw.
+        // Reservations and documented devices that share a normalized MAC (a device documented
+        // twice, say) are grouped too, the first listed kept.
         var reservationsByMac = reservations
             .Where(r => !string.IsNullOrEmpty(r.MacAddress))
-            .ToDictionary(r => NormalizeMacAddress(r.MacAddress), r => r);
+            .GroupBy(r => NormalizeMacAddress(r.MacAddress))
+            .ToDictionary(g => g.Key, g => g.First());
         
         var docsByMac = documentedDevices
             .Where(d => !string.IsNullOrEmpty(d.MacAddress))
-            .ToDictionary(d => NormalizeMacAddress(d.MacAddress), d => d);
+            .GroupBy(d => NormalizeMacAddress(d.MacAddress))
+            .ToDictionary(g => g.Key, g => g.First());
 
         // Get all unique MAC addresses
         var allMacs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
