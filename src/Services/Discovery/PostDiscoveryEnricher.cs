@@ -558,7 +558,7 @@ public class PostDiscoveryEnricher : IPostDiscoveryEnricher, IDisposable
     /// <summary>
     /// Adds enrichment data to device's RawDiscoveryData JSON.
     /// </summary>
-    private static void AddToRawDiscoveryData<T>(Device device, string key, T value, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> typeInfo)
+    internal static void AddToRawDiscoveryData<T>(Device device, string key, T value, System.Text.Json.Serialization.Metadata.JsonTypeInfo<T> typeInfo)
     {
         try
         {
