@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Runtime.Versioning;
+using System.Text;
 using Microsoft.Extensions.Logging;
 
 namespace Perceptron.Services.Credentials;
@@ -59,9 +60,8 @@ public class MacOsCredentialStore : ICredentialStore
                 "-a", ServiceName, "-s", key).ConfigureAwait(false);
 
             // Add the new entry
-            var (exitCode, _, error) = await RunSecurityCommandAsync(
-                "add-generic-password",
-                "-a", ServiceName, "-s", key, "-w", value, "-U").ConfigureAwait(false);
+            var (exitCode, _, error) = await RunSecurityInteractiveAsync(
+                $"add-generic-password -a {QuoteArgument(ServiceName)} -s {QuoteArgument(key)} -X {Convert.ToHexString(Encoding.UTF8.GetBytes(value))} -U").ConfigureAwait(false);
 
             // The tool's error text goes into both the log and the exception message.
             if (exitCode != 0)
@@ -114,6 +114,44 @@ public class MacOsCredentialStore : ICredentialStore
         {
             return false;
         }
+    }
+
+    /// <summary>
+    /// Runs one command line through the security tool's interactive mode, passed on stdin.
+    /// </summary>
+    private static async Task<(int ExitCode, string Output, string Error)> RunSecurityInteractiveAsync(
+        string commandLine)
+    {
+        var processInfo = new ProcessStartInfo
+        {
+            FileName = "/usr/bin/security",
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            CreateNoWindow = true
+        };
+        processInfo.ArgumentList.Add("-i");
+
+        using var process = new Process { StartInfo = processInfo };
+        process.Start();
+
+        await process.StandardInput.WriteLineAsync(commandLine).ConfigureAwait(false);
+        process.StandardInput.Close();
+
+        var outputTask = process.StandardOutput.ReadToEndAsync();
+        var errorTask = process.StandardError.ReadToEndAsync();
+        var output = await outputTask.ConfigureAwait(false);
+        var error = await errorTask.ConfigureAwait(false);
+
+        await process.WaitForExitAsync().ConfigureAwait(false);
+
+        return (process.ExitCode, output, error);
+    }
+
+    private static string QuoteArgument(string value)
+    {
+        return "'" + value.Replace("'", "'\"'\"'") + "'";
     }
 
     /// <summary>
