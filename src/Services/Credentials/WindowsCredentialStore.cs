@@ -81,14 +81,15 @@ public class WindowsCredentialStore : ICredentialStore
             try
             {
                 Marshal.Copy(bytes, 0, credential.CredentialBlob, bytes.Length);
-                // A failed write is only logged and does not throw, unlike the macOS store; the
-                // caller sees success.
+                // A failed write is logged and throws, like the macOS store, so the caller sees
+                // the failure.
                 if (!CredWrite(ref credential, 0))
                 {
                     // This must be read right after the call because SetLastError captures it only
                     // until the next interop call.
                     var errorCode = Marshal.GetLastWin32Error();
                     _logger.LogError("Failed to write credential {Key}, error code: {Error}", key, errorCode);
+                    throw new InvalidOperationException($"Failed to write credential {key}, error code: {errorCode}");
                 }
             }
             finally
