@@ -190,6 +190,11 @@ public class DatabaseInitializer
 
     private static async Task SetSchemaVersionAsync(SqliteConnection connection)
     {
+        await using var checkCmd = new SqliteCommand("PRAGMA user_version;", connection);
+        var storedVersion = Convert.ToInt32(await checkCmd.ExecuteScalarAsync().ConfigureAwait(false));
+        if (storedVersion > CurrentSchemaVersion)
+            return;
+
         await using var command = new SqliteCommand($"PRAGMA user_version = {CurrentSchemaVersion};", connection);
         await command.ExecuteNonQueryAsync().ConfigureAwait(false);
     }
