@@ -556,10 +556,12 @@ public class MacOsMdnsScanner : IMdnsScanner
             {
                 // Timeout - kill process
             }
-
-            if (!process.HasExited)
+            finally
             {
-                try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+                if (!process.HasExited)
+                {
+                    try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+                }
             }
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
