@@ -339,12 +339,15 @@ public class PostDiscoveryEnricher : IPostDiscoveryEnricher, IDisposable
                                 // Cache member devices for child detection
                                 if (vendorSnmpData.MemberDevices.Count > 0 && _memberDeviceCache != null)
                                 {
-                                    foreach (var (mac, memberDevice) in vendorSnmpData.MemberDevices)
+                                    lock (_memberDeviceCache)
                                     {
-                                        // Several devices run in parallel here, and this
-                                        // dictionary write has no lock. For a repeated MAC, the
-                                        // controller enriched last wins.
-                                        _memberDeviceCache[NormalizeMac(mac)] = memberDevice;
+                                        foreach (var (mac, memberDevice) in vendorSnmpData.MemberDevices)
+                                        {
+                                            // Several devices run in parallel here, so this
+                                            // dictionary write is locked. For a repeated MAC, the
+                                            // controller enriched last wins.
+                                            _memberDeviceCache[NormalizeMac(mac)] = memberDevice;
+                                        }
                                     }
                                     _logger.LogInformation("Cached {Count} member devices from {IP} via {Profile}",
                                         vendorSnmpData.MemberDevices.Count, device.IpAddress, vendorSnmpData.ProfileId);
