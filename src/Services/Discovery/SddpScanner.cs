@@ -211,9 +211,19 @@ public class SddpScanner : ISddpScanner
     /// </summary>
     private static string BuildSearchRequest(IPEndPoint localEndpoint)
     {
+        var address = localEndpoint.Address.Equals(IPAddress.Any)
+            ? GetOutboundAddress(new IPEndPoint(SddpMulticast, SddpPort))
+            : localEndpoint.Address;
         return "SEARCH * SDDP/1.0\r\n" +
-               $"Host: \"{localEndpoint.Address}:{localEndpoint.Port}\"\r\n" +
+               $"Host: \"{address}:{localEndpoint.Port}\"\r\n" +
                "\r\n";
+    }
+
+    private static IPAddress GetOutboundAddress(IPEndPoint remote)
+    {
+        using var probe = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        probe.Connect(remote);
+        return ((IPEndPoint)probe.LocalEndPoint!).Address;
     }
 
     /// <summary>
