@@ -11,6 +11,7 @@ public sealed class TimeoutException(string message) : Exception(message);
 
 public interface ISnmpPdu
 {
+    SnmpType TypeCode { get; }
     IList<Variable> Variables { get; }
 }
 
@@ -275,25 +276,12 @@ internal static class Transport
         }
     }
 
-    // Exchange plus the checks a request needs: v3 reports, unauthenticated replies and error status.
+    // Exchange plus the checks a request needs: unauthenticated replies and error status. A v3 report
+    // (unknown user, wrong digest) is handed to the caller, which reads its PDU type.
     public static SnmpMessage Request(SnmpMessage request, IPEndPoint receiver, int timeout)
     {
         var response = Exchange(request, receiver, timeout);
-        if (response.Pdu.TypeCode == SnmpType.ReportPdu)
-        {
-            var oid = response.Pdu.Variables.FirstOrDefault()?.Id.ToString() ?? "";
-            var name = oid switch
-            {
-                "1.3.6.1.6.3.15.1.1.1.0" => "usmStatsUnsupportedSecLevels",
-                "1.3.6.1.6.3.15.1.1.2.0" => "usmStatsNotInTimeWindows",
-                "1.3.6.1.6.3.15.1.1.3.0" => "usmStatsUnknownUserNames",
-                "1.3.6.1.6.3.15.1.1.4.0" => "usmStatsUnknownEngineIDs",
-                "1.3.6.1.6.3.15.1.1.5.0" => "usmStatsWrongDigests",
-                "1.3.6.1.6.3.15.1.1.6.0" => "usmStatsDecryptionErrors",
-                _ => oid,
-            };
-            throw new InvalidOperationException($"SNMPv3 report from {receiver}: {name}");
-        }
+        if (response.Pdu.TypeCode == SnmpType.ReportPdu) return response;
         if (response.Pdu.TypeCode != SnmpType.ResponsePdu)
             throw new InvalidOperationException($"unexpected PDU {response.Pdu.TypeCode} from {receiver}");
         if ((request.Flags & 1) != 0 && (response.Flags & 1) == 0)

@@ -197,6 +197,11 @@ public class SnmpScanner : ISnmpScanner
         var response = await Task.Run(() =>
             request.GetResponse(TimeoutMs, endpoint), ct).ConfigureAwait(false);
 
+        if (response.Pdu().TypeCode == LovelySnmp.SnmpType.ReportPdu)
+        {
+            return new List<LovelySnmp.Variable>();
+        }
+
         // Variables are copied into a new list so the caller does not hold the message's
         // collection.
         return response.Pdu().Variables.ToList();
