@@ -60,8 +60,9 @@ public class ColumnMappingDetector : IColumnMappingDetector
 	/// </summary>
 	private static int FindMatchingColumn(List<string> headers, string[] patterns)
 	{
-		// Columns are scanned left to right, so the leftmost match wins even if a later column
-		// matches exactly.
+		// Columns are scanned left to right; an exact match anywhere wins, otherwise the leftmost
+		// contained match is used.
+		var contained_index = -1;
 		for (int i = 0; i < headers.Count; i++)
 		{
 			var header = headers[i]?.Trim() ?? "";
@@ -80,14 +81,14 @@ public class ColumnMappingDetector : IColumnMappingDetector
 				}
 
 				// Contained match - pattern is a substring
-				if (header_normalized.Contains(pattern_normalized))
+				if (header_normalized.Contains(pattern_normalized) && contained_index < 0)
 				{
-					return i;
+					contained_index = i;
 				}
 			}
 		}
 
-		return -1;
+		return contained_index;
 	}
 
 	/// <summary>
