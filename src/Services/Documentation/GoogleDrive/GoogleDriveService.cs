@@ -213,7 +213,7 @@ public class GoogleDriveService : IGoogleDriveService
             }
 
             // Get the header row (just one row)
-            var range = $"{tabName}!{headerRow}:{headerRow}";
+            var range = $"{QuoteSheetName(tabName)}!{headerRow}:{headerRow}";
             var url = $"{SheetsApiBase}/{spreadsheetId}/values/{Uri.EscapeDataString(range)}";
 
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
@@ -370,11 +370,11 @@ public class GoogleDriveService : IGoogleDriveService
                 throw new InvalidOperationException("Not authenticated with Google");
             }
 
-            // Build range like "Sheet1!2:4"
+            // Build range like "'Sheet1'!2:4"
             var endRow = startRow + count - 1;
             // The range uses whole-row A1 notation with no column letters, so every filled column
             // in those rows comes back.
-            var range = $"{tabName}!{startRow}:{endRow}";
+            var range = $"{QuoteSheetName(tabName)}!{startRow}:{endRow}";
             // The range is escaped as one path segment, so the '!' and ':' separators and any
             // spaces in the tab name reach the API intact.
             var url = $"{SheetsApiBase}/{spreadsheetId}/values/{Uri.EscapeDataString(range)}";
@@ -429,6 +429,14 @@ public class GoogleDriveService : IGoogleDriveService
     {
         // Drive API query escaping - escape single quotes
         return value.Replace("'", "\\'");
+    }
+
+    /// <summary>
+    /// Wraps a tab name in single quotes for A1 notation, doubling any embedded single quotes.
+    /// </summary>
+    internal static string QuoteSheetName(string tabName)
+    {
+        return "'" + tabName.Replace("'", "''") + "'";
     }
 
     #endregion

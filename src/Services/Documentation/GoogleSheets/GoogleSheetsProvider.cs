@@ -4,6 +4,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Perceptron.Models.Documentation;
 using Perceptron.Models.Documentation.GoogleSheets;
+using Perceptron.Services.Documentation.GoogleDrive;
 
 namespace Perceptron.Services.Documentation.GoogleSheets;
 
@@ -56,7 +57,7 @@ public class GoogleSheetsProvider : IDocumentationProvider
             var maxCol = GetMaxMappedColumn(profile);
             // The range is open at the bottom, so every row from StartRow down is read, only up to
             // the last mapped column.
-            var range = $"{profile.TabName}!A{profile.StartRow}:{SheetProfile.IndexToColumnLetter(maxCol)}";
+            var range = $"{GoogleDriveService.QuoteSheetName(profile.TabName)}!A{profile.StartRow}:{SheetProfile.IndexToColumnLetter(maxCol)}";
             var url = $"{SheetsApiBase}/{profile.SpreadsheetId}/values/{Uri.EscapeDataString(range)}";
 
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
@@ -126,7 +127,7 @@ public class GoogleSheetsProvider : IDocumentationProvider
             var maxCol = GetMaxMappedColumn(profile);
             // The append range covers whole columns; the API places the new row after the existing
             // table found there and inserts fresh rows instead of overwriting.
-            var range = $"{profile.TabName}!A:{SheetProfile.IndexToColumnLetter(maxCol)}";
+            var range = $"{GoogleDriveService.QuoteSheetName(profile.TabName)}!A:{SheetProfile.IndexToColumnLetter(maxCol)}";
 
             var rangeData = new GoogleSheetsValueRange
             {
@@ -185,7 +186,7 @@ public class GoogleSheetsProvider : IDocumentationProvider
             var maxCol = GetMaxMappedColumn(profile);
             // The range is fixed to the single row being updated, so the PUT overwrites only the
             // cells from column A to the last mapped column.
-            var range = $"{profile.TabName}!A{device.RowNumber}:{SheetProfile.IndexToColumnLetter(maxCol)}{device.RowNumber}";
+            var range = $"{GoogleDriveService.QuoteSheetName(profile.TabName)}!A{device.RowNumber}:{SheetProfile.IndexToColumnLetter(maxCol)}{device.RowNumber}";
 
             var rangeData = new GoogleSheetsValueRange
             {
