@@ -519,8 +519,8 @@ public class SonicWall6xClient : IFirewallClient
             _logger.LogDebug("Using scope {Iface}: Gateway={Gateway}, Mask={Mask}", iface, gateway, mask);
             
             // Format MAC address: SonicWall uses colon-separated format internally
-            var formattedMac = reservation.MacAddress.ToLowerInvariant();
-            if (!formattedMac.Contains(':'))
+            var formattedMac = NormalizeMac(reservation.MacAddress).ToLowerInvariant();
+            if (!formattedMac.Contains(':') && formattedMac.Length == 12)
             {
                 // Convert 112233445566 to 11:22:33:44:55:66
                 formattedMac = string.Join(":", Enumerable.Range(0, 6)
@@ -617,14 +617,8 @@ public class SonicWall6xClient : IFirewallClient
                     return reservation;
                 }
 
-                _logger.LogWarning("Reservation not found after creation attempt - may still be processing");
-            }
-
-            if (requestSucceeded)
-            {
-                _logger.LogInformation("DHCP static entry creation request sent for {Mac} -> {Ip}", formattedMac, reservation.IpAddress);
-                reservation.IsEnabled = true;
-                return reservation;
+                _logger.LogWarning("Reservation not found after creation attempt");
+                throw new InvalidOperationException("Failed to create DHCP reservation: entry not found after request");
             }
             
             throw new InvalidOperationException("Failed to create DHCP reservation: Request failed");
@@ -682,8 +676,8 @@ public class SonicWall6xClient : IFirewallClient
             _logger.LogDebug("Using scope {Iface}: Gateway={Gateway}, Mask={Mask}", iface, gateway, mask);
             
             // Format MAC address: SonicWall uses colon-separated format internally
-            var formattedMac = reservation.MacAddress.ToLowerInvariant();
-            if (!formattedMac.Contains(':'))
+            var formattedMac = NormalizeMac(reservation.MacAddress).ToLowerInvariant();
+            if (!formattedMac.Contains(':') && formattedMac.Length == 12)
             {
                 // Convert 112233445566 to 11:22:33:44:55:66
                 formattedMac = string.Join(":", Enumerable.Range(0, 6)
