@@ -128,7 +128,7 @@ public class OvrCService
             var result = await response.Content.ReadAsStringAsync();
 
             // Deserialize into a wrapper object if necessary
-            var data = JsonSerializer.Deserialize<GetEndpointContinuationListResponse>(result);
+            var data = JsonSerializer.Deserialize<GetEndpointContinuationListResponse>(result, _jsonOptions);
 
             return data;
         }
@@ -175,7 +175,7 @@ public class OvrCService
             var result = await response.Content.ReadAsStringAsync();
             // Deserialized with default options, so the configured case-insensitive options are
             // not applied.
-            var data = JsonSerializer.Deserialize<EndpointConnectResponse>(result);
+            var data = JsonSerializer.Deserialize<EndpointConnectResponse>(result, _jsonOptions);
 
             return data;
         }
@@ -226,7 +226,7 @@ public class OvrCService
             var result = await response.Content.ReadAsStringAsync();
             // A JSON body of "null" deserializes to null and is returned the same way as a
             // failure.
-            var data = JsonSerializer.Deserialize<Siblings>(result);
+            var data = JsonSerializer.Deserialize<Siblings>(result, _jsonOptions);
 
             return data;
         }
