@@ -199,7 +199,8 @@ public class OvrCSettingsService : IOvrCSettingsService
 
             _autoRefreshIntervalMinutes = await _settingsRepository.GetIntAsync("AutoRefreshIntervalMinutes", 5).ConfigureAwait(false);
 
-            _cachedLocationId = await _settingsRepository.GetStringAsync("CachedLocationId").ConfigureAwait(false);
+            var locationId = await _settingsRepository.GetStringAsync("CachedLocationId").ConfigureAwait(false);
+            _cachedLocationId = string.IsNullOrEmpty(locationId) ? null : locationId;
 
             var hasCredentials = await HasCredentialsAsync().ConfigureAwait(false);
 
@@ -230,12 +231,9 @@ public class OvrCSettingsService : IOvrCSettingsService
             await _settingsRepository.SetBoolAsync("SyncOnStartup", _syncOnStartup).ConfigureAwait(false);
             await _settingsRepository.SetIntAsync("AutoRefreshIntervalMinutes", _autoRefreshIntervalMinutes).ConfigureAwait(false);
 
-            // A null or empty location ID is never written, so clearing it leaves any stored value
-            // in place. The next LoadAsync reads that stored value back.
-            if (!string.IsNullOrEmpty(_cachedLocationId))
-            {
-                await _settingsRepository.SetStringAsync("CachedLocationId", _cachedLocationId).ConfigureAwait(false);
-            }
+            // A null or empty location ID is written as an empty string, so clearing it replaces
+            // any stored value. LoadAsync reads an empty value back as null.
+            await _settingsRepository.SetStringAsync("CachedLocationId", _cachedLocationId ?? string.Empty).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
