@@ -12,6 +12,7 @@ public sealed class TimeoutException(string message) : Exception(message);
 public interface ISnmpPdu
 {
     SnmpType TypeCode { get; }
+    Integer32 ErrorStatus { get; }
     IList<Variable> Variables { get; }
 }
 
@@ -90,7 +91,10 @@ public static class Messenger
     {
         if (version == VersionCode.V3) throw new NotSupportedException("use GetRequestMessage for SNMPv3");
         var request = SnmpMessage.ForCommunity(SnmpType.GetRequestPdu, version, NextRequestId, community, variables);
-        return Transport.Request(request, endpoint, timeout).Pdu.Variables;
+        var pdu = Transport.Request(request, endpoint, timeout).Pdu;
+        if (pdu.ErrorStatus != 0)
+            throw new InvalidOperationException($"SNMP error status {pdu.ErrorStatus} at index {pdu.ErrorIndex} from {endpoint}");
+        return pdu.Variables;
     }
 
     public static Discovery GetNextDiscovery(SnmpType type) => new(type);
@@ -111,6 +115,7 @@ internal sealed class SnmpPdu(SnmpType type, int requestId, IList<Variable> vari
     public int ErrorStatus { get; init; }
     public int ErrorIndex { get; init; }
     public IList<Variable> Variables => variables;
+    Integer32 ISnmpPdu.ErrorStatus => new(Ber.Integer(ErrorStatus)[2..]); // INTEGER content octets
 
     public byte[] Encode() => Ber.Tlv((byte)type, Ber.Integer(requestId), Ber.Integer(ErrorStatus), Ber.Integer(ErrorIndex),
         Ber.Tlv(0x30, variables.Select(v => Ber.Tlv(0x30, Ber.Encode(v.Id), Ber.Encode(v.Data))).ToArray()));
@@ -276,8 +281,8 @@ internal static class Transport
         }
     }
 
-    // Exchange plus the checks a request needs: unauthenticated replies and error status. A v3 report
-    // (unknown user, wrong digest) is handed to the caller, which reads its PDU type.
+    // Exchange plus the checks a request needs: a response, authenticated where the request was. A v3
+    // report (unknown user, wrong digest) and an error status are handed to the caller, which reads them.
     public static SnmpMessage Request(SnmpMessage request, IPEndPoint receiver, int timeout)
     {
         var response = Exchange(request, receiver, timeout);
@@ -286,9 +291,6 @@ internal static class Transport
             throw new InvalidOperationException($"unexpected PDU {response.Pdu.TypeCode} from {receiver}");
         if ((request.Flags & 1) != 0 && (response.Flags & 1) == 0)
             throw new CryptographicException($"unauthenticated response from {receiver}");
-        if (response.Pdu.ErrorStatus != 0)
-            throw new InvalidOperationException(
-                $"SNMP error status {response.Pdu.ErrorStatus} at index {response.Pdu.ErrorIndex} from {receiver}");
         return response;
     }
 }

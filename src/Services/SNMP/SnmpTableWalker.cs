@@ -201,7 +201,10 @@ public class SnmpTableWalker : ISnmpTableWalker
                         [new Variable(currentOid)]);
 
                     response = await Task.Run(() =>
-                        request.GetResponse(TimeoutMs, endpoint).Pdu().Variables.ToList(),
+                    {
+                        var pdu = request.GetResponse(TimeoutMs, endpoint).Pdu();
+                        return pdu.ErrorStatus.ToInt32() == 0 ? pdu.Variables.ToList() : new List<Variable>();
+                    },
                         ct).ConfigureAwait(false);
                 }
 
@@ -340,10 +343,10 @@ public class SnmpTableWalker : ISnmpTableWalker
             report);
 
         var response = await Task.Run(() =>
-            request.GetResponse(TimeoutMs, endpoint).Pdu().Variables.ToList(),
+            request.GetResponse(TimeoutMs, endpoint).Pdu(),
             ct).ConfigureAwait(false);
 
-        return response;
+        return response.TypeCode == SnmpType.ReportPdu ? new List<Variable>() : response.Variables.ToList();
     }
 
     private async Task<IList<Variable>> GetNextV3Async(
