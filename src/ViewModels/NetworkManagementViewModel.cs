@@ -641,6 +641,7 @@ public partial class NetworkManagementViewModel : ViewModelBase
                 {
                     ComparisonResults.Add(result);
                 }
+                OnPropertyChanged(nameof(HasResults));
             });
 
             Summary = _comparisonService.GetSummary(results);
