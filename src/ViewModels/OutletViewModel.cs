@@ -269,7 +269,7 @@ public partial class OutletViewModel : ViewModelBase
             if (IsOn)
             {
                 _logger?.LogInformation("Outlet {Outlet} is ON, calling TurnOffAsync", OutletNumber);
-                success = await _outletService.TurnOffAsync(_deviceId, OutletNumber).ConfigureAwait(false);
+                success = await _outletService.TurnOffAsync(_deviceId, OutletNumber);
                 // IsOn changes only after the service reports success; a false result or an
                 // exception leaves it unchanged.
                 if (success) IsOn = false;
@@ -277,7 +277,7 @@ public partial class OutletViewModel : ViewModelBase
             else
             {
                 _logger?.LogInformation("Outlet {Outlet} is OFF, calling TurnOnAsync", OutletNumber);
-                success = await _outletService.TurnOnAsync(_deviceId, OutletNumber).ConfigureAwait(false);
+                success = await _outletService.TurnOnAsync(_deviceId, OutletNumber);
                 if (success) IsOn = true;
             }
 
@@ -311,7 +311,7 @@ public partial class OutletViewModel : ViewModelBase
 
         try
         {
-            var success = await _outletService.CycleAsync(_deviceId, OutletNumber, 5).ConfigureAwait(false);
+            var success = await _outletService.CycleAsync(_deviceId, OutletNumber, 5);
 
             if (!success)
             {
