@@ -101,11 +101,11 @@ namespace Perceptron.ViewModels
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Failed to test firewall connection");
-                FirewallConnectionStatus = $"Error: {ex.Message}";
+                Dispatcher.UIThread.Post(() => FirewallConnectionStatus = $"Error: {ex.Message}");
             }
             finally
             {
-                IsTestingFirewallConnection = false;
+                Dispatcher.UIThread.Post(() => IsTestingFirewallConnection = false);
             }
         }
 
@@ -136,11 +136,11 @@ namespace Perceptron.ViewModels
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Failed to save firewall settings");
-                FirewallConnectionStatus = $"Error: {ex.Message}";
+                Dispatcher.UIThread.Post(() => FirewallConnectionStatus = $"Error: {ex.Message}");
             }
             finally
             {
-                IsSavingFirewallSettings = false;
+                Dispatcher.UIThread.Post(() => IsSavingFirewallSettings = false);
             }
         }
 
