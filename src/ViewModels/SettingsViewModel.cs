@@ -133,6 +133,8 @@ namespace Perceptron.ViewModels
         [ObservableProperty]
         private bool _autoDiscoverSwitchPorts;
 
+        private bool _isLoadingSnmpSettings;
+
         /// <summary>
         /// Version index 2 is treated as SNMPv3 and any other index as v1/v2c. Both flags are false
         /// while SNMP is disabled.
@@ -175,6 +177,7 @@ namespace Perceptron.ViewModels
         /// </summary>
         private void SaveSnmpCredentials()
         {
+            if (_isLoadingSnmpSettings) return;
             var creds = _snmpSettingsService.GetDefaultCredentials() with
             {
                 Version = (SnmpVersion)SnmpVersionIndex,
@@ -194,14 +197,17 @@ namespace Perceptron.ViewModels
             try
             {
                 await _snmpSettingsService.LoadAsync().ConfigureAwait(false);
-                // Each assignment below fires its change handler. A changed field therefore
-                // triggers a save built from the values assigned so far.
+                // Each assignment below fires its change handler. Credential saves are skipped
+                // while the stored values are being assigned.
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     IsSnmpEnabled = _snmpSettingsService.IsSnmpEnabled;
                     AutoDiscoverSwitchPorts = _snmpSettingsService.AutoDiscoverSwitchPorts;
 
                     var creds = _snmpSettingsService.GetDefaultCredentials();
+                    _isLoadingSnmpSettings = true;
+                    try
+                    {
                     SnmpVersionIndex = (int)creds.Version;
                     // Null fields fall back to defaults so the text boxes never bind to null.
                     SnmpCommunityString = creds.CommunityString ?? "public";
@@ -211,6 +217,11 @@ namespace Perceptron.ViewModels
                     SnmpAuthPassword = creds.AuthPassword ?? "";
                     SnmpPrivProtocolIndex = (int)creds.PrivProtocol.GetValueOrDefault();
                     SnmpPrivPassword = creds.PrivPassword ?? "";
+                    }
+                    finally
+                    {
+                        _isLoadingSnmpSettings = false;
+                    }
                 });
             }
             catch (Exception ex)
@@ -255,7 +266,7 @@ namespace Perceptron.ViewModels
 
                     if (hasCredentials)
                     {
-                        var username = await _ovrcSettingsService.GetUsernameAsync().ConfigureAwait(false);
+                        var username = await _ovrcSettingsService.GetUsernameAsync();
                         OvrCUsername = !string.IsNullOrEmpty(username) ? username : "";
                         // The stored password is never shown. The placeholder only marks that one
                         // exists.
@@ -428,17 +439,18 @@ namespace Perceptron.ViewModels
 
             IsConnectingGoogleSheets = true;
             GoogleSheetsConnectionStatus = "Connecting...";
-            _googleAuthCts = new CancellationTokenSource();
+            var cts = new CancellationTokenSource();
+            _googleAuthCts = cts;
 
             try
             {
-                var success = await _googleSheetsAuthService.AuthenticateAsync(_googleAuthCts.Token).ConfigureAwait(false);
+                var success = await _googleSheetsAuthService.AuthenticateAsync(cts.Token).ConfigureAwait(false);
 
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     // Cancel can be requested after AuthenticateAsync returns normally. Checking
                     // the token makes "Cancelled" win over the result.
-                    if (_googleAuthCts?.IsCancellationRequested == true)
+                    if (cts.IsCancellationRequested)
                     {
                         GoogleSheetsConnectionStatus = "Cancelled";
                     }
@@ -460,11 +472,14 @@ namespace Perceptron.ViewModels
             }
             finally
             {
-                IsConnectingGoogleSheets = false;
-                // The source is disposed and cleared together so the ?. calls elsewhere see null,
-                // never a disposed source.
-                _googleAuthCts?.Dispose();
-                _googleAuthCts = null;
+                // The source is cleared before it is disposed so the ?. calls elsewhere see null,
+                // never a disposed source. A newer connect keeps its own source and busy flag.
+                if (_googleAuthCts == cts)
+                {
+                    IsConnectingGoogleSheets = false;
+                    _googleAuthCts = null;
+                }
+                cts.Dispose();
             }
         }
 
@@ -472,7 +487,7 @@ namespace Perceptron.ViewModels
         private void CancelGoogleSheetsConnection()
         {
             // IsConnectingGoogleSheets is cleared at once for the UI. The running connect clears
-            // it again in its finally block.
+            // it again in its finally block unless a newer connect has started.
             _googleAuthCts?.Cancel();
             IsConnectingGoogleSheets = false;
             GoogleSheetsConnectionStatus = "Cancelled";
