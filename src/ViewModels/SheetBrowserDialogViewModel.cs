@@ -79,7 +79,9 @@ public partial class SheetBrowserDialogViewModel : ViewModelBase
 
         _searchCts = new CancellationTokenSource();
         var ct = _searchCts.Token;
-        _ = Task.Run(async () =>
+        _ = DebounceAsync();
+
+        async Task DebounceAsync()
         {
             try
             {
@@ -91,7 +93,7 @@ public partial class SheetBrowserDialogViewModel : ViewModelBase
                     await SearchAsync(value, ct);
             }
             catch (OperationCanceledException) { }
-        }, ct);
+        }
     }
 
     private async Task SearchAsync(string query, CancellationToken ct)
