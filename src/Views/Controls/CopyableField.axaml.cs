@@ -153,6 +153,11 @@ namespace Perceptron.Views.Controls
             {
                 _checkIcon.IsVisible = false;
             }
+
+            if (_copyButton != null)
+            {
+                _copyButton.IsVisible = true;
+            }
         }
 
         public void Dispose()
