@@ -1,3 +1,4 @@
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging.Abstractions;
 using Perceptron.Models;
 using Perceptron.Models.Firewall;
@@ -28,8 +29,23 @@ public class DataTests
         Assert.Equal(("Sonos", "Kitchen", 0), (kitchen.Vendor, kitchen.DeviceName, kitchen.Status));
         Assert.Equal(("2026-01-01T00:00:00.0000000Z", "2026-02-01T00:00:00.0000000Z"), (kitchen.FirstSeen, kitchen.LastSeen));
 
+        // A file written by a newer build keeps its rows and its version when this build starts on it.
+        await SchemaVersionAsync(8);
+        await new DatabaseInitializer(NullLogger<DatabaseInitializer>.Instance).InitializeAsync();
+        Assert.Equal(8L, await SchemaVersionAsync());
+        Assert.Equal(2, (await repository.GetAllDevicesAsync()).Count());
+        await SchemaVersionAsync(7);
+
         await repository.DeleteAllDevicesAsync();
         Assert.Empty(await repository.GetAllDevicesAsync());
+    }
+
+    private static async Task<object?> SchemaVersionAsync(int? set = null)
+    {
+        await using var connection = new SqliteConnection((await TestDatabase.GetAsync()).ConnectionString);
+        await connection.OpenAsync();
+        await using var command = new SqliteCommand(set == null ? "PRAGMA user_version;" : $"PRAGMA user_version = {set};", connection);
+        return await command.ExecuteScalarAsync();
     }
 
     [Fact]

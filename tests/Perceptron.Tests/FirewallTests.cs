@@ -59,7 +59,9 @@ public sealed class FirewallTests : IDisposable
         var scope = (await manager.GetScopesAsync()).First();
         Assert.Equal(("X0", "10.9.0.100", "10.9.0.199", "255.255.255.0"), (scope.Id, scope.RangeStart, scope.RangeEnd, scope.SubnetMask));
 
-        var created = await manager.CreateReservationAsync(scope.Id, "AA:BB:CC:00:00:07", "10.9.0.30", "nas");
+        // A MAC written with dashes reaches the firewall in its colon form.
+        var created = await manager.CreateReservationAsync(scope.Id, "AA-BB-CC-00-00-07", "10.9.0.30", "nas");
+        await manager.RefreshReservationsAsync();
         Assert.Equal("3", manager.FindReservationByMac("aa:bb:cc:00:00:07")?.Id);
 
         // As the network window edits one: the new name and IP, the rest taken from the reservation.

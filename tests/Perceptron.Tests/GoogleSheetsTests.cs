@@ -138,6 +138,9 @@ public class GoogleSheetsTests
         var mapping = new ColumnMappingDetector().DetectMappings(headers);
         Assert.Equal((0, 1, 2, 3, 4, -1, 100), (mapping.NameColumn, mapping.MacAddressColumn, mapping.IpAddressColumn,
             mapping.LocationColumn, mapping.NotesColumn, mapping.DeviceTypeColumn, mapping.ConfidenceScore));
+        // "Description" and "MAC Address" hold "ip" and "address", but the IP column is the one named so.
+        mapping = new ColumnMappingDetector().DetectMappings(["Description", "MAC Address", "IP Address"]);
+        Assert.Equal((0, 1, 2), (mapping.NameColumn, mapping.MacAddressColumn, mapping.IpAddressColumn));
     }
 
     [Fact]

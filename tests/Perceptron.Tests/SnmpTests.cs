@@ -39,13 +39,16 @@ public class SnmpTests : IClassFixture<SnmpdFixture>
         var v3 = await SystemInfoAsync(SnmpCredentials.CreateDefault() with { Version = SnmpVersion.V3, Username = "v3user",
             AuthProtocol = AuthProtocol.SHA, AuthPassword = "authpass123", PrivProtocol = PrivProtocol.AES, PrivPassword = "privpass123" });
         Assert.Equal(("test-ap", "Ruckus Unleashed test agent"), (v3?.SysName, v3?.SysDescr));
+        // The agent answers an unknown user with a report, which is no system info.
+        Assert.Null(await SystemInfoAsync(SnmpCredentials.CreateDefault() with { Version = SnmpVersion.V3, Username = "nobody",
+            AuthProtocol = AuthProtocol.SHA, AuthPassword = "authpass123", PrivProtocol = PrivProtocol.AES, PrivPassword = "privpass123" }));
 
         var watch = Stopwatch.StartNew();
         Assert.Null(await SystemInfoAsync(SnmpCredentials.CreateDefault() with { CommunityString = "wrong" }));
         Assert.InRange(watch.ElapsedMilliseconds, 1900, 4000);
     }
 
-    [Fact]
+    [Fact(Timeout = 60_000)]
     public async Task RuckusProfile_ReadsTheApTableThroughTheTableWalker_KeyedByMac()
     {
         var settings = await SettingsAsync(SnmpCredentials.CreateDefault());
@@ -54,13 +57,19 @@ public class SnmpTests : IClassFixture<SnmpdFixture>
             [new RuckusUnleashedProfile(new SnmpTableWalker(settings, NullLogger<SnmpTableWalker>.Instance), NullLogger<RuckusUnleashedProfile>.Instance)],
             NullLogger<SnmpProfileRegistry>.Instance);
 
-        var data = await registry.GetExtendedDataAsync(Agent, info!);
+        // Over v1 the "ruckus" community sees only the Ruckus tree, so the AP table's last column
+        // ends at the end of the agent's view, which v1 answers with an error status.
+        foreach (var credentials in new[] { SnmpCredentials.CreateDefault(), SnmpCredentials.CreateDefault() with { Version = SnmpVersion.V1, CommunityString = "ruckus" } })
+        {
+            await settings.SaveCredentialsAsync(credentials);
+            var data = await registry.GetExtendedDataAsync(Agent, info!);
 
-        Assert.Equal(["00:03:7F:F0:0D:26", "00:03:7F:F0:0D:27"], data!.MemberDevices.Keys.Order());
-        var hall = data.MemberDevices["00:03:7F:F0:0D:27"];
-        Assert.Equal(("Hall AP", "R650", "Connected", "Member", "1d 1h 0m"), (hall.DeviceName, hall.Model, hall.Status, hall.Role, hall.Uptime));
-        // The AP's own row, found by its system MAC (served as raw octets), names the device.
-        Assert.Equal(("Office AP", "R750", "Master", "921900000001", "200.15.6.12"), (data.DeviceName, data.Model, data.Role, data.SerialNumber, data.FirmwareVersion));
+            Assert.Equal(["00:03:7F:F0:0D:26", "00:03:7F:F0:0D:27"], data!.MemberDevices.Keys.Order());
+            var hall = data.MemberDevices["00:03:7F:F0:0D:27"];
+            Assert.Equal(("Hall AP", "R650", "Connected", "Member", "1d 1h 0m"), (hall.DeviceName, hall.Model, hall.Status, hall.Role, hall.Uptime));
+            // The AP's own row, found by its system MAC (served as raw octets), names the device.
+            Assert.Equal(("Office AP", "R750", "Master", "921900000001", "200.15.6.12"), (data.DeviceName, data.Model, data.Role, data.SerialNumber, data.FirmwareVersion));
+        }
     }
 
     [Fact]

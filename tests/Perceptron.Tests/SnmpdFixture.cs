@@ -4,7 +4,7 @@ namespace Perceptron.Tests;
 
 /// <summary>
 /// Debian's snmpd on udp 127.0.0.1:161 (the port the program queries), with its own config in a temporary folder:
-/// the system group, a v3 user (SHA/AES) and a pass script serving a Ruckus Unleashed system and AP table and a
+/// the system group, a community seeing only the Ruckus tree, a v3 user (SHA/AES) and a pass script serving a Ruckus Unleashed system and AP table and a
 /// switch's BRIDGE-MIB FDB with its ifNames. Stopped when the test class is done.
 /// </summary>
 public sealed class SnmpdFixture : IDisposable
@@ -50,6 +50,8 @@ public sealed class SnmpdFixture : IDisposable
             agentAddress udp:127.0.0.1:161
             view all included .1
             rocommunity public 127.0.0.1 -V all
+            view ruckus included .1.3.6.1.4.1.25053
+            rocommunity ruckus 127.0.0.1 -V ruckus
             sysDescr Ruckus Unleashed test agent
             sysObjectID .1.3.6.1.4.1.25053.3.1.4.1
             sysName test-ap
