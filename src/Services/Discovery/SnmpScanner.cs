@@ -1,6 +1,5 @@
 using System.Net;
 using Lextm.SharpSnmpLib.Messaging;
-using LovelySnmp = Lextm.SharpSnmpLib;
 using Microsoft.Extensions.Logging;
 using Perceptron.Models;
 
@@ -18,11 +17,11 @@ public class SnmpScanner : ISnmpScanner
     private const int TimeoutMs = 2000;
 
     // OIDs as ObjectIdentifier
-    private static readonly LovelySnmp.ObjectIdentifier SysDescrOid = new("1.3.6.1.2.1.1.1.0");
-    private static readonly LovelySnmp.ObjectIdentifier SysObjectIdOid = new("1.3.6.1.2.1.1.2.0");
-    private static readonly LovelySnmp.ObjectIdentifier SysUpTimeOid = new("1.3.6.1.2.1.1.3.0");
-    private static readonly LovelySnmp.ObjectIdentifier SysNameOid = new("1.3.6.1.2.1.1.5.0");
-    private static readonly LovelySnmp.ObjectIdentifier SysLocationOid = new("1.3.6.1.2.1.1.6.0");
+    private static readonly Lextm.SharpSnmpLib.ObjectIdentifier SysDescrOid = new("1.3.6.1.2.1.1.1.0");
+    private static readonly Lextm.SharpSnmpLib.ObjectIdentifier SysObjectIdOid = new("1.3.6.1.2.1.1.2.0");
+    private static readonly Lextm.SharpSnmpLib.ObjectIdentifier SysUpTimeOid = new("1.3.6.1.2.1.1.3.0");
+    private static readonly Lextm.SharpSnmpLib.ObjectIdentifier SysNameOid = new("1.3.6.1.2.1.1.5.0");
+    private static readonly Lextm.SharpSnmpLib.ObjectIdentifier SysLocationOid = new("1.3.6.1.2.1.1.6.0");
 
     public SnmpScanner(ISnmpSettingsService settingsService, ILogger<SnmpScanner> logger)
     {
@@ -48,7 +47,7 @@ public class SnmpScanner : ISnmpScanner
             // into a null result.
             var endpoint = new IPEndPoint(IPAddress.Parse(ipAddress), SnmpPort);
 
-            var oids = new List<LovelySnmp.Variable>
+            var oids = new List<Lextm.SharpSnmpLib.Variable>
             {
                 new(SysDescrOid),
                 new(SysObjectIdOid),
@@ -57,7 +56,7 @@ public class SnmpScanner : ISnmpScanner
                 new(SysLocationOid)
             };
 
-            IList<LovelySnmp.Variable> result;
+            IList<Lextm.SharpSnmpLib.Variable> result;
 
             if (credentials.Version == SnmpVersion.V3)
             {
@@ -66,16 +65,16 @@ public class SnmpScanner : ISnmpScanner
             else
             {
                 // V1 or V2c
-                var community = new LovelySnmp.OctetString(credentials.CommunityString ?? "public");
+                var community = new Lextm.SharpSnmpLib.OctetString(credentials.CommunityString ?? "public");
                 var version = credentials.Version == SnmpVersion.V1
-                    ? LovelySnmp.VersionCode.V1
-                    : LovelySnmp.VersionCode.V2;
+                    ? Lextm.SharpSnmpLib.VersionCode.V1
+                    : Lextm.SharpSnmpLib.VersionCode.V2;
 
                 // Messenger.Get blocks, so it runs on the thread pool; the token only stops it
                 // from being scheduled and does not abort a started request, which ends by its own
                 // timeout.
                 result = await Task.Run(() =>
-                    LovelySnmp.Messaging.Messenger.Get(version, endpoint, community, oids, TimeoutMs), ct).ConfigureAwait(false);
+                    Lextm.SharpSnmpLib.Messaging.Messenger.Get(version, endpoint, community, oids, TimeoutMs), ct).ConfigureAwait(false);
             }
 
             if (result == null || result.Count == 0)
@@ -96,24 +95,24 @@ public class SnmpScanner : ISnmpScanner
                 var oid = variable.Id.ToString();
                 var data = variable.Data;
 
-                if (oid == SysDescrOid.ToString() && data is LovelySnmp.OctetString descr)
+                if (oid == SysDescrOid.ToString() && data is Lextm.SharpSnmpLib.OctetString descr)
                 {
                     sysDescr = descr.ToString();
                 }
-                else if (oid == SysObjectIdOid.ToString() && data is LovelySnmp.ObjectIdentifier objId)
+                else if (oid == SysObjectIdOid.ToString() && data is Lextm.SharpSnmpLib.ObjectIdentifier objId)
                 {
                     sysObjectId = objId.ToString();
                 }
-                else if (oid == SysUpTimeOid.ToString() && data is LovelySnmp.TimeTicks ticks)
+                else if (oid == SysUpTimeOid.ToString() && data is Lextm.SharpSnmpLib.TimeTicks ticks)
                 {
                     // TimeTicks are 1/100ths of a second
                     sysUpTime = TimeSpan.FromMilliseconds(ticks.ToUInt32() * 10L);
                 }
-                else if (oid == SysNameOid.ToString() && data is LovelySnmp.OctetString name)
+                else if (oid == SysNameOid.ToString() && data is Lextm.SharpSnmpLib.OctetString name)
                 {
                     sysName = name.ToString();
                 }
-                else if (oid == SysLocationOid.ToString() && data is LovelySnmp.OctetString loc)
+                else if (oid == SysLocationOid.ToString() && data is Lextm.SharpSnmpLib.OctetString loc)
                 {
                     sysLocation = loc.ToString();
                 }
@@ -129,7 +128,7 @@ public class SnmpScanner : ISnmpScanner
             // Cancellation is passed to the caller, unlike every other failure, which yields null.
             throw;
         }
-        catch (LovelySnmp.Messaging.TimeoutException)
+        catch (Lextm.SharpSnmpLib.Messaging.TimeoutException)
         {
             _logger.LogTrace("SNMP timeout for {IP}", ipAddress);
             return null;
@@ -148,58 +147,58 @@ public class SnmpScanner : ISnmpScanner
         return await GetSystemInfoAsync(ipAddress, ct).ConfigureAwait(false) != null;
     }
 
-    private async Task<IList<LovelySnmp.Variable>> GetV3Async(
+    private async Task<IList<Lextm.SharpSnmpLib.Variable>> GetV3Async(
         IPEndPoint endpoint,
         SnmpCredentials credentials,
-        IList<LovelySnmp.Variable> oids,
+        IList<Lextm.SharpSnmpLib.Variable> oids,
         CancellationToken ct)
     {
         // A missing user name or password becomes an empty string rather than an error; the agent
         // then rejects the request.
-        var user = new LovelySnmp.OctetString(credentials.Username ?? "");
+        var user = new Lextm.SharpSnmpLib.OctetString(credentials.Username ?? "");
 
         // Create authentication provider (default provider for noAuth)
-        LovelySnmp.Security.IAuthenticationProvider authProvider = credentials.AuthProtocol switch
+        Lextm.SharpSnmpLib.Security.IAuthenticationProvider authProvider = credentials.AuthProtocol switch
         {
-            AuthProtocol.MD5 => new LovelySnmp.Security.MD5AuthenticationProvider(
-                new LovelySnmp.OctetString(credentials.AuthPassword ?? "")),
-            AuthProtocol.SHA => new LovelySnmp.Security.SHA1AuthenticationProvider(
-                new LovelySnmp.OctetString(credentials.AuthPassword ?? "")),
-            _ => LovelySnmp.Security.DefaultAuthenticationProvider.Instance // NoAuth
+            AuthProtocol.MD5 => new Lextm.SharpSnmpLib.Security.MD5AuthenticationProvider(
+                new Lextm.SharpSnmpLib.OctetString(credentials.AuthPassword ?? "")),
+            AuthProtocol.SHA => new Lextm.SharpSnmpLib.Security.SHA1AuthenticationProvider(
+                new Lextm.SharpSnmpLib.OctetString(credentials.AuthPassword ?? "")),
+            _ => Lextm.SharpSnmpLib.Security.DefaultAuthenticationProvider.Instance // NoAuth
         };
 
         // Create privacy provider (default provider for noPriv)
-        LovelySnmp.Security.IPrivacyProvider privacyProvider = credentials.PrivProtocol switch
+        Lextm.SharpSnmpLib.Security.IPrivacyProvider privacyProvider = credentials.PrivProtocol switch
         {
-            PrivProtocol.DES => new LovelySnmp.Security.DESPrivacyProvider(
-                new LovelySnmp.OctetString(credentials.PrivPassword ?? ""), authProvider),
-            PrivProtocol.AES => new LovelySnmp.Security.AESPrivacyProvider(
-                new LovelySnmp.OctetString(credentials.PrivPassword ?? ""), authProvider),
-            _ => new LovelySnmp.Security.DefaultPrivacyProvider(authProvider) // NoPriv
+            PrivProtocol.DES => new Lextm.SharpSnmpLib.Security.DESPrivacyProvider(
+                new Lextm.SharpSnmpLib.OctetString(credentials.PrivPassword ?? ""), authProvider),
+            PrivProtocol.AES => new Lextm.SharpSnmpLib.Security.AESPrivacyProvider(
+                new Lextm.SharpSnmpLib.OctetString(credentials.PrivPassword ?? ""), authProvider),
+            _ => new Lextm.SharpSnmpLib.Security.DefaultPrivacyProvider(authProvider) // NoPriv
         };
 
         // V3 discovery
-        var discovery = LovelySnmp.Messaging.Messenger.GetNextDiscovery(LovelySnmp.SnmpType.GetRequestPdu);
+        var discovery = Lextm.SharpSnmpLib.Messaging.Messenger.GetNextDiscovery(Lextm.SharpSnmpLib.SnmpType.GetRequestPdu);
         var report = await Task.Run(() =>
             discovery.GetResponse(TimeoutMs, endpoint), ct).ConfigureAwait(false);
 
         // Send authenticated request
-        var request = new LovelySnmp.Messaging.GetRequestMessage(
-            LovelySnmp.VersionCode.V3,
-            LovelySnmp.Messaging.Messenger.NextMessageId,
-            LovelySnmp.Messaging.Messenger.NextRequestId,
+        var request = new Lextm.SharpSnmpLib.Messaging.GetRequestMessage(
+            Lextm.SharpSnmpLib.VersionCode.V3,
+            Lextm.SharpSnmpLib.Messaging.Messenger.NextMessageId,
+            Lextm.SharpSnmpLib.Messaging.Messenger.NextRequestId,
             user,
             oids.ToList(),
             privacyProvider,
-            LovelySnmp.Messaging.Messenger.MaxMessageSize,
+            Lextm.SharpSnmpLib.Messaging.Messenger.MaxMessageSize,
             report);
 
         var response = await Task.Run(() =>
             request.GetResponse(TimeoutMs, endpoint), ct).ConfigureAwait(false);
 
-        if (response.Pdu().TypeCode == LovelySnmp.SnmpType.ReportPdu)
+        if (response.Pdu().TypeCode == Lextm.SharpSnmpLib.SnmpType.ReportPdu)
         {
-            return new List<LovelySnmp.Variable>();
+            return new List<Lextm.SharpSnmpLib.Variable>();
         }
 
         // Variables are copied into a new list so the caller does not hold the message's
