@@ -104,7 +104,7 @@ namespace Perceptron.ViewModels
 
         [ObservableProperty]
         private int _appDownloadProgress;
-        #region PS906 — SNMP Settings
+        #region SNMP Settings
 
         [ObservableProperty]
         private bool _isSnmpEnabled;
@@ -231,7 +231,7 @@ namespace Perceptron.ViewModels
         }
         #endregion
 
-        #region PS902 — Device Integration Settings
+        #region Device Integration Settings
 
         [ObservableProperty]
         private bool _isOvrCEnabled;
@@ -381,7 +381,7 @@ namespace Perceptron.ViewModels
         }
         #endregion
 
-        #region PS903 — Firewall Settings
+        #region Firewall Settings
 
         [ObservableProperty]
         private bool _isFirewallEnabled;
@@ -390,7 +390,7 @@ namespace Perceptron.ViewModels
 
         #endregion
 
-        #region PS904 — Google Sheets and Export Settings
+        #region Google Sheets and Export Settings
 
         [ObservableProperty]
         private bool _isGoogleSheetsEnabled;
