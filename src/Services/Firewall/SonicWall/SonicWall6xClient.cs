@@ -1026,7 +1026,7 @@ public class SonicWall6xClient : IFirewallClient
         _logger.LogDebug("Response Body ({Length} chars):\n{Body}", authResult.Length, authResult.Length > 2000 ? authResult[..2000] + "\n... (truncated)" : authResult);
 
         // SonicWall returns JavaScript with encrypted session: var sessIdStr = "xxxx_0_xxxx";
-        var mnt = System.Text.RegularExpressions.Regex.Match(
+        var sessIdMatch = System.Text.RegularExpressions.Regex.Match(
             authResult,
             "var\\s+sessIdStr\\s*=\\s*\"([^\"]+)\"",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
@@ -1036,13 +1036,13 @@ public class SonicWall6xClient : IFirewallClient
             "var\\s+url\\s*=\\s*'([^']+)'",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
-        if (!mnt.Success)
+        if (!sessIdMatch.Success)
         {
             _logger.LogError("Auth succeeded but no session ID returned");
             throw new HttpRequestException("Authentication failed - no session ID in response");
         }
 
-        var encryptedSessId = mnt.Groups[1].Value;
+        var encryptedSessId = sessIdMatch.Groups[1].Value;
         var targetUrl = urlMatch.Success ? urlMatch.Groups[1].Value : "main.html";
         _logger.LogDebug("Encrypted sessIdStr: {SessId}", encryptedSessId.Length > 50 ? encryptedSessId[..50] + "..." : encryptedSessId);
         _logger.LogDebug("Target URL from auth response: {Url}", targetUrl);
