@@ -140,13 +140,12 @@ public class ArpCacheService : IArpCacheService
     {
         try
         {
-            // In spite of the name, these mark the parentheses around the IP address, not the MAC.
-            var macStart = line.IndexOf('(');
-            var macEnd = line.IndexOf(')');
-            if (macStart < 0 || macEnd < 0 || macEnd <= macStart)
+            var ipStart = line.IndexOf('(');
+            var ipEnd = line.IndexOf(')');
+            if (ipStart < 0 || ipEnd < 0 || ipEnd <= ipStart)
                 return null;
 
-            var ipString = line.Substring(macStart + 1, macEnd - macStart - 1);
+            var ipString = line.Substring(ipStart + 1, ipEnd - ipStart - 1);
 
             var atIndex = line.IndexOf(" at ", StringComparison.OrdinalIgnoreCase);
             if (atIndex < 0)
