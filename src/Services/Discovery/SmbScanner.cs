@@ -165,7 +165,7 @@ public class SmbScanner : ISmbScanner
         writer.Write((ushort)64);              // StructureSize: 64
         writer.Write((ushort)0);               // CreditCharge: 0
         writer.Write((uint)0);                 // Status: 0
-        writer.Write((ushort)SMB2_NEGOTIATE);  // Command: Negotiate
+        writer.Write(SMB2_NEGOTIATE);  // Command: Negotiate
         writer.Write((ushort)1);               // CreditRequest: 1
         writer.Write((uint)0);                 // Flags: 0
         writer.Write((uint)0);                 // NextCommand: 0
@@ -211,7 +211,7 @@ public class SmbScanner : ISmbScanner
         writer.Write((ushort)64);              // StructureSize
         writer.Write((ushort)0);               // CreditCharge
         writer.Write((uint)0);                 // Status
-        writer.Write((ushort)SMB2_SESSION_SETUP); // Command
+        writer.Write(SMB2_SESSION_SETUP); // Command
         writer.Write((ushort)1);               // CreditRequest
         writer.Write((uint)0);                 // Flags
         writer.Write((uint)0);                 // NextCommand
@@ -253,7 +253,7 @@ public class SmbScanner : ISmbScanner
         writer.Write(NtlmsspSignature);
 
         // Message Type: NEGOTIATE (1)
-        writer.Write((int)NtlmNegotiate);
+        writer.Write(NtlmNegotiate);
 
         // NegotiateFlags: Request NTLM2 Session Security + Target Info
         // NTLMSSP_REQUEST_TARGET | NTLMSSP_NEGOTIATE_NTLM | NTLMSSP_NEGOTIATE_TARGET_INFO |
