@@ -59,10 +59,10 @@ public class GoogleSheetsAuthService
     /// </summary>
     public async Task<bool> AuthenticateAsync(CancellationToken ct = default)
     {
-        var port = new TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        var redirectUri = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
-        port.Stop();
+        var freePortListener = new TcpListener(IPAddress.Loopback, 0);
+        freePortListener.Start();
+        var redirectUri = $"http://127.0.0.1:{((IPEndPoint)freePortListener.LocalEndpoint).Port}/";
+        freePortListener.Stop();
 
         using var listener = new HttpListener();
         listener.Prefixes.Add(redirectUri);
