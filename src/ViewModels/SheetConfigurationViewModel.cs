@@ -15,7 +15,7 @@ using Perceptron.Services.Documentation.GoogleDrive;
 namespace Perceptron.ViewModels;
 
 /// <summary>
-/// ViewModel for the sheet configuration step (Step 1).
+/// ViewModel for the sheet configuration step.
 /// Handles spreadsheet selection, tab selection, and header row configuration.
 /// </summary>
 public partial class SheetConfigurationViewModel : ViewModelBase
