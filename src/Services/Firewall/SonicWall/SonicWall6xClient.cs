@@ -520,12 +520,6 @@ public class SonicWall6xClient : IFirewallClient
             
             // Format MAC address: SonicWall uses colon-separated format internally
             var formattedMac = NormalizeMac(reservation.MacAddress).ToLowerInvariant();
-            if (!formattedMac.Contains(':') && formattedMac.Length == 12)
-            {
-                // Convert 112233445566 to 11:22:33:44:55:66
-                formattedMac = string.Join(":", Enumerable.Range(0, 6)
-                    .Select(i => formattedMac.Substring(i * 2, 2)));
-            }
             
             // Build form fields matching SonicOS 6.x web UI form submission
             var formFields = new List<KeyValuePair<string, string>>
@@ -677,12 +671,6 @@ public class SonicWall6xClient : IFirewallClient
             
             // Format MAC address: SonicWall uses colon-separated format internally
             var formattedMac = NormalizeMac(reservation.MacAddress).ToLowerInvariant();
-            if (!formattedMac.Contains(':') && formattedMac.Length == 12)
-            {
-                // Convert 112233445566 to 11:22:33:44:55:66
-                formattedMac = string.Join(":", Enumerable.Range(0, 6)
-                    .Select(i => formattedMac.Substring(i * 2, 2)));
-            }
             
             // Build form fields matching SonicOS 6.x web UI form submission for UPDATE
             // Key difference from create: dhcpIndex gets the entry's actual ID (non-negative)
