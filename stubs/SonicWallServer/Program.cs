@@ -93,6 +93,9 @@ app.MapPost("/main.cgi", async (HttpRequest request) =>
             ? new Reservation { Id = data.Scopes.Select(s => s.Id).Concat(data.Reservations.Select(r => r.Id)).DefaultIfEmpty(0).Max() + 1 }
             : data.Reservations.FirstOrDefault(r => r.Id == index);
         if (entry == null) return Results.NotFound();
+        // An address another static entry holds is refused on a page of its own; nothing is saved.
+        if (data.Reservations.Any(r => r != entry && r.IpAddress == form["dhcp_static_ip"]))
+            return Results.Content("<html><body>Error: IP address already in use by another static entry.</body></html>", "text/html");
         if (index < 0) data.Reservations.Add(entry);
 
         entry.Name = form["dhcp_static_name"].ToString();

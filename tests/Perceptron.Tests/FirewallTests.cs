@@ -72,6 +72,12 @@ public sealed class FirewallTests : IDisposable
         await manager.RefreshReservationsAsync();
         var stored = manager.FindReservationByMac("AA:BB:CC:00:00:07");
         Assert.Equal(("3", "nas-2", "10.9.0.31"), (stored?.Id, stored?.Name, stored?.IpAddress));
+
+        // The printer's address is refused by the firewall, so the edit fails and the reservation keeps its values.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => manager.UpdateReservationAsync(new DhcpReservation
+        {
+            Id = stored!.Id, ScopeId = stored.ScopeId, MacAddress = stored.MacAddress, Name = "nas-3", IpAddress = "10.9.0.20", IsEnabled = stored.IsEnabled,
+        }));
     }
 
     [Fact]

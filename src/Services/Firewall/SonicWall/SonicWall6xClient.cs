@@ -761,19 +761,12 @@ public class SonicWall6xClient : IFirewallClient
 
                 if (found != null)
                 {
-                    _logger.LogWarning("Reservation found but values may still be propagating");
-                    reservation.ModifiedAt = DateTime.UtcNow;
-                    return reservation;
+                    _logger.LogWarning("Reservation found but its IP or name differ after the update");
+                    throw new InvalidOperationException("Failed to update DHCP reservation: the firewall kept other values");
                 }
 
                 _logger.LogWarning("Reservation not found after update attempt");
-            }
-
-            if (requestSucceeded)
-            {
-                _logger.LogInformation("DHCP static entry update request sent for {Id}: {Name} -> {Ip}", reservation.Id, reservation.Name, reservation.IpAddress);
-                reservation.ModifiedAt = DateTime.UtcNow;
-                return reservation;
+                throw new InvalidOperationException("Failed to update DHCP reservation: entry not found after request");
             }
             
             throw new InvalidOperationException("Failed to update DHCP reservation: Request failed");
