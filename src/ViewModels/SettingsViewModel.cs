@@ -345,7 +345,7 @@ namespace Perceptron.ViewModels
                     return;
                 }
 
-                // Nothing is written on this path, so a changed username alone is not stored.
+                // Without a typed password the username is saved with the stored password.
                 if (string.IsNullOrEmpty(OvrCPassword) || OvrCPassword == "********")
                 {
                     // Check if we already have credentials
@@ -356,6 +356,8 @@ namespace Perceptron.ViewModels
                         return;
                     }
 
+                    var storedPassword = await _ovrcSettingsService.GetPasswordAsync().ConfigureAwait(false);
+                    await _ovrcSettingsService.SaveCredentialsAsync(OvrCUsername, storedPassword!).ConfigureAwait(false);
                     OvrCConnectionStatus = "Credentials saved";
                     return;
                 }
