@@ -532,7 +532,7 @@ public partial class NetworkManagementViewModel : ViewModelBase
         settings.BaseUrl = string.IsNullOrEmpty(FirewallIpAddress)
             ? ""
             : $"https://{FirewallIpAddress.Replace("https://", "").Replace("http://", "").TrimEnd('/')}";
-        settings.VerifySsl = false; // Default to false for firewalls with self-signed certs
+        // VerifySsl keeps the choice made in Settings; a new record starts at false for firewalls with self-signed certs
         settings.TimeoutSeconds = 30; // Default timeout
 
         // Save settings

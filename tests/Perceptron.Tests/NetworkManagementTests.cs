@@ -43,6 +43,7 @@ public sealed class NetworkManagementTests : IDisposable
     private readonly string _dataFile = Path.GetTempFileName();
     private readonly StubServer _server;
     private FirewallIntegrationManager _firewall = null!;
+    private FirewallSettingsService _settings = null!;
     private GoogleSheetsTests.Services _docs = null!;
     private SheetProfileRepository _sheets = null!;
     private NetworkManagementViewModel _vm = null!;
@@ -133,6 +134,15 @@ public sealed class NetworkManagementTests : IDisposable
             await Until(() => !camera.IsSyncing);
             Assert.Equal(2, (await _docs.Drive.GetDataRowsAsync("lab", "Devices", 6, 5)).Count);
             Assert.StartsWith("Compared 6 devices", _vm.StatusMessage);
+
+            // A certificate check chosen in Settings stays through a save on the firewall tab.
+            var primary = (await _settings.GetPrimaryAsync())!;
+            primary.VerifySsl = true;
+            await _settings.SaveAsync(primary);
+            ShowTab("Firewall");
+            await PressAsync("Save");
+            await Until(() => _vm.FirewallConnectionStatus == "Settings saved");
+            Assert.True((await _settings.GetPrimaryAsync())!.VerifySsl);
         }
         finally
         {
@@ -201,7 +211,7 @@ public sealed class NetworkManagementTests : IDisposable
     {
         var db = await TestDatabase.GetAsync();
         _docs = await GoogleSheetsTests.StartAsync();
-        var settings = new FirewallSettingsService(new FirewallSettingsRepository(db, NullLogger<FirewallSettingsRepository>.Instance),
+        var settings = _settings = new FirewallSettingsService(new FirewallSettingsRepository(db, NullLogger<FirewallSettingsRepository>.Instance),
             new LinuxCredentialStore(db, NullLogger<LinuxCredentialStore>.Instance), NullLogger<FirewallSettingsService>.Instance, NullLoggerFactory.Instance);
         var saved = await settings.GetPrimaryAsync() ?? new FirewallSettings { Name = "Default" };
         (saved.IsEnabled, saved.FirewallType, saved.VerifySsl, saved.BaseUrl) = (true, FirewallType.SonicWall6x, false, "https://" + $"127.0.0.1:{_server.Port}");
