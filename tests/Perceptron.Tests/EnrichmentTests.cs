@@ -122,6 +122,8 @@ public class EnrichmentTests : IClassFixture<SnmpdFixture>
         Assert.Equal("test-ap:Gi1/0/7", behind.SwitchPortDisplay);
         Assert.Equal(Local, JsonSerializer.Deserialize<SwitchPortInfo>(behind.SwitchPort)!.SwitchIp);
         Assert.Empty(snmpSwitch.SwitchPort);
+        // The Ruckus profile's model goes before the first word of sysDescr ("Ruckus Unleashed test agent").
+        Assert.Equal("R750", snmpSwitch.Model);
     }
 
     [AvaloniaFact]

@@ -388,7 +388,8 @@ public class PostDiscoveryEnricher : IPostDiscoveryEnricher, IDisposable
             using (_perfLogger.TimeOperation("Enrich.Finalize", device.IpAddress))
             {
                 // Later sources only fill fields that are still empty, so the order SMB, SNMP,
-                // vendor SNMP, then SDDP decides which source wins for Model and DetectedOS.
+                // vendor SNMP, then SDDP decides which source wins for Model and DetectedOS; only a
+                // vendor profile's model goes before the word taken from sysDescr.
                 await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 // Apply banner results - always set ServiceBanners when we grabbed them
@@ -440,11 +441,10 @@ public class PostDiscoveryEnricher : IPostDiscoveryEnricher, IDisposable
                     {
                         device.SnmpUptime = FormatUptime(snmpInfo.SysUpTime.Value);
                     }
-                    // Use SNMP description to help identify model if still missing
-                    if (string.IsNullOrEmpty(device.Model) && !string.IsNullOrEmpty(snmpInfo.SysDescr))
+                    // Use SNMP description to help identify model if still missing and no vendor profile gives one
+                    if (string.IsNullOrEmpty(device.Model) && string.IsNullOrEmpty(vendorSnmpData?.Model) && !string.IsNullOrEmpty(snmpInfo.SysDescr))
                     {
-                        // Tried before the vendor profile and SDDP model, so a word taken from
-                        // sysDescr keeps them from setting Model.
+                        // Tried before the SDDP model, so a word taken from sysDescr keeps it from setting Model.
                         var extractedModel = ExtractModelFromSnmpDescription(snmpInfo.SysDescr);
                         if (!string.IsNullOrEmpty(extractedModel))
                         {
